@@ -8,6 +8,8 @@ namespace TopNotch
 {
     internal static class GeometryEngine
     {
+        internal const double Tolerance = 0.001;
+
         internal static bool BoxesMeet(BoundingBox a, BoundingBox b, double t)
         {
             // Boxes count as meeting when they overlap or are within t on every axis.

@@ -21,7 +21,7 @@ internal static class SampleGeometry
   /// <summary>
   /// gap shifts the frame's near end off y 0, so the panel edge can be left with a clearance.
   /// </summary>
-  internal static Brep Frame(double x,double tolerance,double gap)
+  internal static Brep Frame(double x,double tolerance,double gap=0)
   { return Brep.CreateFromCornerPoints(new Point3d(x,gap,0),new Point3d(x,120,0),new Point3d(x,120,100),new Point3d(x,gap,100),tolerance); }
   internal static Curve Guide()
   { return new LineCurve(new Point3d(0,0,100),new Point3d(200,0,100)); }

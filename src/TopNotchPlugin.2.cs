@@ -13,6 +13,7 @@ using Rhino.PlugIns;
 using Rhino.UI;
 using Command = Rhino.Commands.Command;
 using Plane = Rhino.Geometry.Plane;
+using Point = System.Drawing.Point;
 
 namespace TopNotch
 {

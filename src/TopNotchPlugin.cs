@@ -20,7 +20,7 @@ namespace TopNotch {
         internal static bool OpenToolbar() {
             try {
                 string rui = Path.Combine(Path.GetDirectoryName(typeof(TopNotchPlugin).Assembly.Location), "TopNotch154.rui");
-                if (!File.Exists(rui)) { RhinoApp.WriteLine("请把 TopNotch154.rui 与 TopNotch.rhp 放在同一文件夹，再运行 TNToolbar。"); return false; }
+                if (!File.Exists(rui)) { RhinoApp.WriteLine("请把 TopNotch154.rui 与 TopNotch.rhp 放在同一文件夹，再运行 TNToolbar。"); ToolbarPalette.ShowToolbar(); return false; }
                 Guid id = new Guid("bd4949fb-03e7-4b09-a917-f83ac2fd1480");
                 var file = RhinoApp.ToolbarFiles.FindByPath(rui);
                 // This finds the toolbar file by its fixed Id when it is already open from another
@@ -30,8 +30,8 @@ namespace TopNotch {
                 // The legacy copy and the palette are hidden only after the native toolbar shows
                 // successfully, so a failure never leaves the user with no toolbar at all.
                 if (file != null && NativeToolbar.Show(file)) { NativeToolbar.HideLegacy(file); ToolbarPalette.HideToolbar(); RhinoApp.WriteLine("原生打孔插件工具栏已显示，可拖动标题栏停靠到顶部或侧边。开孔命令 DK。"); return true; }
-                RhinoApp.WriteLine("原生工具栏未能显示。请运行 ShowToolbar，选择打孔插件工具栏。"); return false;
-            } catch (Exception ex) { RhinoApp.WriteLine("原生工具栏加载失败：{0}。可运行 ShowToolbar，选择打孔插件。", ex.Message); return false; }
+                RhinoApp.WriteLine("原生工具栏未能显示。请运行 ShowToolbar，选择打孔插件工具栏。"); ToolbarPalette.ShowToolbar(); return false;
+            } catch (Exception ex) { RhinoApp.WriteLine("原生工具栏加载失败：{0}。可运行 ShowToolbar，选择打孔插件。", ex.Message); ToolbarPalette.ShowToolbar(); return false; }
         }
     }
     internal sealed class Options {
