@@ -21,7 +21,7 @@ namespace Rhino.Runtime
         /// <summary>Loads the plug-in at path: its PlugIn subclass, one instance of each command, then its OnLoad.</summary>
         public static PlugIn LoadPlugIn(string path)
         {
-            if (MainWindow == null) { MainWindow = new Form { Text = "RhinoHost", ShowInTaskbar = false }; MainWindow.CreateControl(); var unused = MainWindow.Handle; }
+            if (MainWindow == null) { MainWindow = new Form { Text = "RhinoHost", ShowInTaskbar = false, StartPosition = FormStartPosition.Manual, Bounds = Screen.PrimaryScreen.WorkingArea }; MainWindow.CreateControl(); var unused = MainWindow.Handle; }
             if (RhinoDoc.ActiveDoc == null) RhinoDoc.ActiveDoc = new RhinoDoc(true);
             Assembly assembly = Assembly.LoadFrom(path);
             // Code compiled against the plug-in (its tests) finds the loaded assembly by name.
