@@ -14,7 +14,7 @@ namespace Rhino.Geometry
     public enum BrepLoopType { Unknown = 0, Outer = 1, Inner = 2 }
     public enum BrepSolidOrientation { None = 0, Outward = 1, Inward = -1, Unknown = 2 }
 
-    public class Brep : GeometryBase
+    public partial class Brep : GeometryBase
     {
         internal static readonly GeometryFactory Factory = new GeometryFactory();
         internal readonly List<BrepFace> FaceList = new List<BrepFace>();
@@ -88,24 +88,17 @@ namespace Rhino.Geometry
             return best;
         }
 
-        public Brep[] GetConnectedComponents() => throw new NotImplementedException("Brep.GetConnectedComponents");
         public Brep[] Split(Brep cutter, double intersectionTolerance) => throw new NotImplementedException("Brep.Split");
-        public bool IsPointInside(Point3d point, double tolerance, bool strictlyIn) => throw new NotImplementedException("Brep.IsPointInside");
-        public void Append(Brep other) => throw new NotImplementedException("Brep.Append");
         public bool MergeCoplanarFaces(double tolerance, double angleTolerance) => throw new NotImplementedException("Brep.MergeCoplanarFaces");
         public Curve[] DuplicateNakedEdgeCurves(bool outer, bool inner) => throw new NotImplementedException("Brep.DuplicateNakedEdgeCurves");
-        public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance) => throw new NotImplementedException("Brep.JoinBreps");
         public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance) => CreatePlanarBreps(new[] { inputLoop }, tolerance);
-        public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance) => throw new NotImplementedException("Brep.CreatePlanarBreps");
-        public static Brep[] CreatePlanarDifference(Brep b0, Brep b1, Plane plane, double tolerance) => throw new NotImplementedException("Brep.CreatePlanarDifference");
-        public static Brep[] CreateBooleanDifference(Brep firstBrep, Brep secondBrep, double tolerance) => throw new NotImplementedException("Brep.CreateBooleanDifference");
         public static Brep MergeSurfaces(Brep brep0, Brep brep1, double tolerance, double angleToleranceRadians, Point2d point0, Point2d point1, double roundness, bool smooth)
             => throw new NotImplementedException("Brep.MergeSurfaces");
         public static Brep CreatePatch(IEnumerable<GeometryBase> geometry, Surface startingSurface, int uSpans, int vSpans, bool trim, bool tangency, double pointSpacing, double flexibility, double surfacePull, bool[] fixEdges, double tolerance)
             => throw new NotImplementedException("Brep.CreatePatch");
     }
 
-    public class BrepFace : Surface
+    public partial class BrepFace : Surface
     {
         internal BrepFace(Brep brep, Surface surface, Polygon region) { Brep = brep; Surface = surface; Region = Orient(region); }
         internal Surface Surface; internal Polygon Region; internal bool Reversed;
@@ -205,7 +198,7 @@ namespace Rhino.Geometry
         public BrepLoopType LoopType { get; }
         internal readonly List<BrepTrim> TrimList = new List<BrepTrim>();
         public IList<BrepTrim> Trims => TrimList;
-        public Curve To3dCurve() => throw new NotImplementedException("BrepLoop.To3dCurve");
+        public Curve To3dCurve() => Face.LoopCurve(this);
     }
 
     /// <summary>An edge: the image on its first trim's face of that trim's (u,v) polyline.</summary>
@@ -248,5 +241,15 @@ namespace Rhino.Geometry
         }
         public override bool Transform(Transform xform) { surface.Transform(xform); for (int i = 0; i < points.Length; i++) points[i].Transform(xform); return true; }
         public override GeometryBase Duplicate() => new PolylineOnSurface((Surface)surface.Duplicate(), uv);
+    }
+
+    /// <summary>The host never makes extrusions here; the type exists for the project's check of a pick.</summary>
+    public sealed class Extrusion : GeometryBase
+    {
+        Extrusion() { }
+        public Brep ToBrep() => throw new NotSupportedException();
+        public override bool Transform(Transform xform) => throw new NotSupportedException();
+        public override BoundingBox GetBoundingBox(bool accurate) => throw new NotSupportedException();
+        public override GeometryBase Duplicate() => throw new NotSupportedException();
     }
 }

@@ -82,42 +82,198 @@ namespace Rhino.Geometry
             return PointAt((lo + hi) / 2);
         }
 
-        /// <summary>Samples each smooth span, then refines the best sample by golden-section search.</summary>
+        /// <summary>Samples each smooth span, refines the best sample by golden-section search, then polishes it with secant steps.</summary>
         public virtual bool ClosestPoint(Point3d testPoint, out double t)
         {
             var b = Breaks(); double best = double.MaxValue; t = Domain.T0;
             for (int i = 0; i + 1 < b.Length; i++)
             {
-                int n = SpanSamples * 4; double step = (b[i + 1] - b[i]) / n;
-                for (int k = 0; k <= n; k++)
-                {
-                    double s = b[i] + step * k, d = PointAt(s).DistanceTo(testPoint);
-                    if (d < best) { best = d; t = s; }
-                }
-                double lo = Math.Max(b[i], t - step), hi = Math.Min(b[i + 1], t + step);
-                if (t < b[i] - 1e-15 || t > b[i + 1] + 1e-15) continue;
-                double g = (Math.Sqrt(5) - 1) / 2;
-                for (int k = 0; k < 100 && hi - lo > 1e-15 * Math.Max(1, Math.Abs(hi)); k++)
-                {
-                    double x1 = hi - g * (hi - lo), x2 = lo + g * (hi - lo);
-                    if (PointAt(x1).DistanceTo(testPoint) < PointAt(x2).DistanceTo(testPoint)) hi = x2; else lo = x1;
-                }
-                double m = (lo + hi) / 2, dm = PointAt(m).DistanceTo(testPoint);
-                if (dm <= best) { best = dm; t = m; }
+                int n = SpanSamples * 4; double step = (b[i + 1] - b[i]) / n, s0 = b[i], d0 = double.MaxValue;
+                for (int k = 0; k <= n; k++) { double s = b[i] + step * k, d = PointAt(s).DistanceTo(testPoint); if (d < d0) { d0 = d; s0 = s; } }
+                double m = Refine(x => PointAt(x).DistanceTo(testPoint), Math.Max(b[i], s0 - step), Math.Min(b[i + 1], s0 + step));
+                if (SpanSamples > 1) m = Polish(testPoint, m, b[i], b[i + 1]);
+                double dm = PointAt(m).DistanceTo(testPoint); if (dm > d0) { dm = d0; m = s0; }
+                if (dm < best) { best = dm; t = m; }
             }
             return true;
         }
+        /// <summary>Golden-section search for the minimum of f on [lo, hi].</summary>
+        internal static double Refine(Func<double, double> f, double lo, double hi)
+        {
+            double g = (Math.Sqrt(5) - 1) / 2, x1 = hi - g * (hi - lo), x2 = lo + g * (hi - lo), f1 = f(x1), f2 = f(x2);
+            for (int k = 0; k < 200 && hi - lo > 1e-15 * (1 + Math.Abs(hi)); k++)
+            {
+                if (f1 < f2) { hi = x2; x2 = x1; f2 = f1; x1 = hi - g * (hi - lo); f1 = f(x1); }
+                else { lo = x1; x1 = x2; f1 = f2; x2 = lo + g * (hi - lo); f2 = f(x2); }
+            }
+            return (lo + hi) / 2;
+        }
+        /// <summary>Secant steps on (C(t) - P)·C'(t) = 0 inside [lo, hi], kept only while they bring C(t) nearer.</summary>
+        double Polish(Point3d p, double t, double lo, double hi)
+        {
+            double h = Math.Max(hi - lo, 1e-12) * 1e-6;
+            double G(double x) { double a = Math.Max(lo, x - h), c = Math.Min(hi, x + h); return (PointAt(x) - p) * (PointAt(c) - PointAt(a)); }
+            double t0 = t, t1 = Math.Min(hi, t + h), g0 = G(t0), g1 = G(t1);
+            for (int k = 0; k < 20 && g1 != g0; k++)
+            {
+                double t2 = Math.Max(lo, Math.Min(hi, t1 - g1 * (t1 - t0) / (g1 - g0)));
+                if (PointAt(t2).DistanceTo(p) > PointAt(t).DistanceTo(p) + 1e-15) break;
+                t = t2; t0 = t1; g0 = g1; t1 = t2; g1 = G(t2); if (Math.Abs(t1 - t0) < 1e-15 * (1 + Math.Abs(t1))) break;
+            }
+            return t;
+        }
 
-        public virtual Curve Trim(Interval domain) => throw new NotImplementedException("Curve.Trim");
+        public virtual Curve Trim(Interval domain) => new TrimmedCurve(this, domain);
+        /// <summary>The pieces of a joined curve; a single curve has none.</summary>
         public virtual Curve[] DuplicateSegments() => new Curve[0];
-        public bool TryGetArc(out Arc arc, double tolerance) => throw new NotImplementedException("Curve.TryGetArc");
-        public double[] ExtremeParameters(Vector3d direction) => throw new NotImplementedException("Curve.ExtremeParameters");
+        /// <summary>Points along the curve no farther than tolerance/10 from it (by its smooth spans' samples).</summary>
+        internal virtual List<Point3d> Polygon(double tolerance) => Samples().Select(PointAt).ToList();
+
+        /// <summary>A circle fitted to the curve's samples in their plane, true when every sample lies within tolerance of it and the curve is not straight.</summary>
+        public bool TryGetArc(out Arc arc, double tolerance)
+        {
+            arc = new Arc(); var pts = Samples().Select(PointAt).ToList(); if (IsClosed) pts.RemoveAt(pts.Count - 1);
+            var a = PointAtStart; var far = pts.OrderBy(p => -p.DistanceTo(a)).First(); var axis = far - a; axis.Unitize();
+            Vector3d Off(Point3d p) { var d = p - a; return d - axis * (d * axis); }
+            var side = pts.Select(Off).OrderBy(v => -v.Length).First();
+            // A straight curve is no arc.
+            if (side.Length <= tolerance) return false;
+            var normal = Vector3d.CrossProduct(axis, side); normal.Unitize();
+            var plane = new Plane(a, normal); if (pts.Any(p => Math.Abs(plane.DistanceTo(p)) > tolerance)) return false;
+            // Least squares on x² + y² + Dx + Ey + F = 0 in the plane.
+            double[,] m = new double[3, 4];
+            foreach (var p in pts) { plane.ClosestParameter(p, out double x, out double y); double[] r = { x, y, 1, -(x * x + y * y) }; for (int i = 0; i < 3; i++) for (int j = 0; j < 4; j++) m[i, j] += r[i] * r[j]; }
+            for (int c = 0; c < 3; c++)
+            {
+                int piv = c; for (int r = c + 1; r < 3; r++) if (Math.Abs(m[r, c]) > Math.Abs(m[piv, c])) piv = r;
+                if (Math.Abs(m[piv, c]) < 1e-300) return false;
+                for (int j = 0; j < 4; j++) { double tmp = m[c, j]; m[c, j] = m[piv, j]; m[piv, j] = tmp; }
+                for (int r = 0; r < 3; r++) if (r != c) { double f = m[r, c] / m[c, c]; for (int j = 0; j < 4; j++) m[r, j] -= f * m[c, j]; }
+            }
+            double D = m[0, 3] / m[0, 0], E = m[1, 3] / m[1, 1], F = m[2, 3] / m[2, 2], cx = -D / 2, cy = -E / 2, rr = cx * cx + cy * cy - F;
+            if (!(rr > 0)) return false;
+            double radius = Math.Sqrt(rr); var center = plane.PointAt(cx, cy);
+            if (pts.Any(p => Math.Abs(p.DistanceTo(center) - radius) > tolerance)) return false;
+            var mid = PointAt(Domain.Mid);
+            var x0 = a - center; x0.Unitize(); var cp = new Plane(center, x0, Vector3d.CrossProduct(normal, x0));
+            double Angle(Point3d p) { cp.ClosestParameter(p, out double u, out double v); double t = Math.Atan2(v, u); return t < 0 ? t + 2 * Math.PI : t; }
+            double angle = IsClosed ? 2 * Math.PI : Angle(PointAtEnd);
+            if (!IsClosed && Angle(mid) > angle) { cp = new Plane(center, x0, -cp.YAxis); angle = Angle(PointAtEnd); }
+            arc = new Arc { Plane = cp, Radius = radius, Angle = angle }; return true;
+        }
+
+        /// <summary>The inner parameters where C(t)·direction is largest or smallest nearby.</summary>
+        public double[] ExtremeParameters(Vector3d direction)
+        {
+            var ts = Samples().ToList(); var f = ts.Select(t => (Vector3d)PointAt(t) * direction).ToList(); var result = new List<double>();
+            for (int i = 1; i + 1 < ts.Count; i++)
+            {
+                if (f[i] > f[i - 1] && f[i] >= f[i + 1]) result.Add(Refine(t => -((Vector3d)PointAt(t) * direction), ts[i - 1], ts[i + 1]));
+                else if (f[i] < f[i - 1] && f[i] <= f[i + 1]) result.Add(Refine(t => (Vector3d)PointAt(t) * direction, ts[i - 1], ts[i + 1]));
+            }
+            return result.ToArray();
+        }
+
+        /// <summary>The nearest pair between the curve and breps, when within maximumDistance.</summary>
         public bool ClosestPoints(IEnumerable<GeometryBase> geometry, out Point3d pointOnCurve, out Point3d pointOnObject, out int whichGeometry, double maximumDistance)
-            => throw new NotImplementedException("Curve.ClosestPoints");
+        {
+            pointOnCurve = pointOnObject = Point3d.Unset; whichGeometry = -1; double best = double.MaxValue; int index = 0;
+            foreach (var g in geometry)
+            {
+                if (g is Brep b)
+                {
+                    double D(double t) { var q = b.ClosestPoint(PointAt(t)); return q.IsValid ? q.DistanceTo(PointAt(t)) : double.MaxValue; }
+                    var ts = Samples().ToList(); int k = Enumerable.Range(0, ts.Count).OrderBy(i => D(ts[i])).First();
+                    double t = Refine(D, ts[Math.Max(0, k - 1)], ts[Math.Min(ts.Count - 1, k + 1)]); if (D(ts[k]) < D(t)) t = ts[k];
+                    if (D(t) < best) { best = D(t); pointOnCurve = PointAt(t); pointOnObject = b.ClosestPoint(pointOnCurve); whichGeometry = index; }
+                }
+                index++;
+            }
+            return best <= maximumDistance;
+        }
         public Curve[] OffsetOnSurface(BrepFace face, double distance, double fittingTolerance) => throw new NotImplementedException("Curve.OffsetOnSurface");
-        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance) => throw new NotImplementedException("Curve.JoinCurves");
-        public static Curve ProjectToPlane(Curve curve, Plane plane) => throw new NotImplementedException("Curve.ProjectToPlane");
+
+        /// <summary>Chains curves end to end within the tolerance, reversing pieces as needed.</summary>
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance)
+        {
+            var left = inputCurves.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList(); var result = new List<Curve>();
+            while (left.Count > 0)
+            {
+                var chain = new List<Curve> { left[0] }; left.RemoveAt(0);
+                for (bool grew = true; grew && !(chain.Count > 1 && chain[0].PointAtStart.DistanceTo(chain[chain.Count - 1].PointAtEnd) <= joinTolerance);)
+                {
+                    grew = false;
+                    for (int i = 0; i < left.Count && !grew; i++)
+                    {
+                        var c = left[i]; Point3d s = chain[0].PointAtStart, e = chain[chain.Count - 1].PointAtEnd;
+                        if (c.PointAtStart.DistanceTo(e) <= joinTolerance) chain.Add(c);
+                        else if (c.PointAtEnd.DistanceTo(e) <= joinTolerance) chain.Add(new ReversedCurve(c));
+                        else if (c.PointAtEnd.DistanceTo(s) <= joinTolerance) chain.Insert(0, c);
+                        else if (c.PointAtStart.DistanceTo(s) <= joinTolerance) chain.Insert(0, new ReversedCurve(c));
+                        else continue;
+                        left.RemoveAt(i); grew = true;
+                    }
+                }
+                result.Add(chain.Count == 1 ? chain[0] : new PolyCurve(chain));
+            }
+            return result.ToArray();
+        }
+        public static Curve ProjectToPlane(Curve curve, Plane plane) => new ProjectedCurve(curve.DuplicateCurve(), plane);
         public static Curve[] PullToBrepFace(Curve curve, BrepFace face, double tolerance) => throw new NotImplementedException("Curve.PullToBrepFace");
+    }
+
+    /// <summary>Curves made from other curves: a part, the reverse, a projection onto a plane, and a chain.</summary>
+    sealed class TrimmedCurve : Curve
+    {
+        readonly Curve inner; readonly Interval domain;
+        internal TrimmedCurve(Curve inner, Interval domain) { this.inner = inner.DuplicateCurve(); this.domain = domain; }
+        public override Interval Domain => domain;
+        public override Point3d PointAt(double t) => inner.PointAt(t);
+        internal override double[] Breaks() => new[] { domain.T0 }.Concat(inner.Breaks().Where(x => x > domain.T0 && x < domain.T1)).Concat(new[] { domain.T1 }).ToArray();
+        internal override int SpanSamples => inner.SpanSamples;
+        public override bool Transform(Transform xform) => inner.Transform(xform);
+        public override GeometryBase Duplicate() => new TrimmedCurve(inner, domain);
+    }
+    sealed class ReversedCurve : Curve
+    {
+        readonly Curve inner;
+        internal ReversedCurve(Curve inner) { this.inner = inner; }
+        public override Interval Domain => inner.Domain;
+        public override Point3d PointAt(double t) => inner.PointAt(inner.Domain.T0 + inner.Domain.T1 - t);
+        internal override double[] Breaks() => inner.Breaks().Select(x => inner.Domain.T0 + inner.Domain.T1 - x).Reverse().ToArray();
+        internal override int SpanSamples => inner.SpanSamples;
+        internal override List<Point3d> Polygon(double tolerance) { var p = inner.Polygon(tolerance); p.Reverse(); return p; }
+        public override bool Transform(Transform xform) => inner.Transform(xform);
+        public override GeometryBase Duplicate() => new ReversedCurve(inner.DuplicateCurve());
+    }
+    sealed class ProjectedCurve : Curve
+    {
+        readonly Curve inner; Plane plane;
+        internal ProjectedCurve(Curve inner, Plane plane) { this.inner = inner; this.plane = plane; }
+        public override Interval Domain => inner.Domain;
+        public override Point3d PointAt(double t) => plane.ClosestPoint(inner.PointAt(t));
+        internal override double[] Breaks() => inner.Breaks();
+        internal override int SpanSamples => inner.SpanSamples;
+        public override bool Transform(Transform xform) { inner.Transform(xform); plane.Transform(xform); return true; }
+        public override GeometryBase Duplicate() => new ProjectedCurve(inner.DuplicateCurve(), plane);
+    }
+    sealed class PolyCurve : Curve
+    {
+        readonly List<Curve> segments; readonly double[] starts;
+        internal PolyCurve(IEnumerable<Curve> segments)
+        {
+            this.segments = segments.ToList(); starts = new double[this.segments.Count + 1];
+            for (int i = 0; i < this.segments.Count; i++) starts[i + 1] = starts[i] + this.segments[i].Domain.Length;
+        }
+        public override Interval Domain => new Interval(0, starts[starts.Length - 1]);
+        int Segment(double t) { int i = Array.BinarySearch(starts, t); if (i < 0) i = ~i - 1; return Math.Max(0, Math.Min(segments.Count - 1, i)); }
+        public override Point3d PointAt(double t) { int i = Segment(t); return segments[i].PointAt(segments[i].Domain.T0 + t - starts[i]); }
+        internal override double[] Breaks() => segments.SelectMany((c, i) => c.Breaks().Select(x => starts[i] + x - c.Domain.T0)).Distinct().OrderBy(x => x).ToArray();
+        internal override int SpanSamples => segments.Max(c => c.SpanSamples);
+        internal override List<Point3d> Polygon(double tolerance) { var r = new List<Point3d>(); foreach (var c in segments) { var p = c.Polygon(tolerance); if (r.Count > 0) p.RemoveAt(0); r.AddRange(p); } return r; }
+        public override Curve[] DuplicateSegments() => segments.Select(c => c.DuplicateCurve()).ToArray();
+        public override bool Transform(Transform xform) { foreach (var c in segments) c.Transform(xform); return true; }
+        public override GeometryBase Duplicate() => new PolyCurve(segments.Select(c => c.DuplicateCurve()));
     }
 
     public class LineCurve : Curve
@@ -150,6 +306,13 @@ namespace Rhino.Geometry
         internal override double[] Breaks() => circle != null ? new[] { domain.T0, domain.T1 } : Enumerable.Range(0, points.Count).Select(i => (double)i).ToArray();
         internal override int SpanSamples => circle != null ? 256 : 1;
         public override bool IsClosed => circle != null || base.IsClosed;
+        /// <summary>A circle as a polygon whose sagitta is at most a tenth of the tolerance.</summary>
+        internal override List<Point3d> Polygon(double tolerance)
+        {
+            if (circle == null) return points.ToList();
+            double r = circle.Value.Radius; int n = Math.Max(8, (int)Math.Ceiling(Math.PI / Math.Acos(Math.Max(-1, 1 - tolerance / 10 / r))));
+            return Enumerable.Range(0, n + 1).Select(i => PointAt(domain.ParameterAt((double)(i % n) / n))).ToList();
+        }
         public override Point3d PointAt(double t)
         {
             if (circle != null) return circle.Value.PointAt(t);

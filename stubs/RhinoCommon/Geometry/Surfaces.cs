@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Rhino.Geometry
 {
-    public abstract class Surface : GeometryBase
+    public abstract partial class Surface : GeometryBase
     {
         public abstract Interval Domain(int direction);
         public abstract Point3d PointAt(double u, double v);
@@ -52,6 +52,8 @@ namespace Rhino.Geometry
             return true;
         }
 
+        /// <summary>Parameters between which the surface is smooth.</summary>
+        internal virtual double[] Breaks(int direction) => new[] { Domain(direction).T0, Domain(direction).T1 };
         public virtual Curve IsoCurve(int direction, double constantParameter) => new SurfaceCurve(this, direction, constantParameter);
         public virtual bool TryGetPlane(out Plane plane, double tolerance)
         {
@@ -93,6 +95,7 @@ namespace Rhino.Geometry
         internal override IEnumerable<Point3d> ShapePoints() => new[] { PointAt(x.T0, y.T0), PointAt(x.T1, y.T0), PointAt(x.T1, y.T1), PointAt(x.T0, y.T1) };
         public override bool ClosestPoint(Point3d p, out double u, out double v)
         { plane.ClosestParameter(p, out u, out v); u = Math.Max(x.Min, Math.Min(x.Max, u)); v = Math.Max(y.Min, Math.Min(y.Max, v)); return true; }
+        internal override bool Invert(Point3d p, out double u, out double v) => plane.ClosestParameter(p, out u, out v);
         public override bool Transform(Transform xform) => plane.Transform(xform);
         public override GeometryBase Duplicate() => new PlaneSurface(plane, x, y);
         public override NurbsSurface ToNurbsSurface() => NurbsSurface.Create(new[] { x.T0, x.T0, x.T1, x.T1 }, new[] { y.T0, y.T0, y.T1, y.T1 }, 1, 1, new[,] { { PointAt(x.T0, y.T0), PointAt(x.T0, y.T1) }, { PointAt(x.T1, y.T0), PointAt(x.T1, y.T1) } });
@@ -163,6 +166,7 @@ namespace Rhino.Geometry
         }
         public override Point3d PointAt(double u, double v) { Evaluate(u, v, out var p, out _, out _); return p; }
         internal override IEnumerable<Point3d> ShapePoints() => cv.Cast<Point3d>();
+        internal override double[] Breaks(int direction) { var d = Domain(direction); return (direction == 0 ? ku : kv).Where(k => k >= d.Min && k <= d.Max).Distinct().ToArray(); }
         public override bool Transform(Transform xform) { for (int i = 0; i < cv.GetLength(0); i++) for (int j = 0; j < cv.GetLength(1); j++) cv[i, j].Transform(xform); return true; }
         public override GeometryBase Duplicate() => Create((double[])ku.Clone(), (double[])kv.Clone(), pu, pv, (Point3d[,])cv.Clone());
         public override NurbsSurface ToNurbsSurface() => (NurbsSurface)Duplicate();

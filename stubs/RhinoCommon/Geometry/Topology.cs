@@ -145,14 +145,20 @@ namespace Rhino.Geometry
         {
             var sum = new double[count]; var env = f.Region.EnvelopeInternal; double u0 = f.Domain(0).Min, diag = Math.Sqrt(env.Width * env.Width + env.Height * env.Height);
             bool flat = f.Surface is PlaneSurface || f.Surface.TryGetPlane(out _, 1e-12); int inner = flat ? 1 : 4;
-            var value = new double[count];
+            double[] bu = f.Surface.Breaks(0), bv = f.Surface.Breaks(1); var value = new double[count];
+            // The integrand is smooth only between the surface's breaks, so each rule stays inside one span.
+            IEnumerable<double> Cuts(double a, double b, int n) { var c = new List<double> { a }; for (int k = 1; k < n; k++) c.Add(a + (b - a) * k / n); c.Add(b); return c; }
             double[] G(double u, double v)
             {
-                var r = new double[count];
-                for (int p = 0; p < inner; p++)
+                var r = new double[count]; var cuts = bu.Where(x => x > u0 && x < u).Prepend(u0).Append(u).ToList();
+                for (int i = 0; i + 1 < cuts.Count; i++)
                 {
-                    double a = u0 + (u - u0) * p / inner, b = u0 + (u - u0) * (p + 1) / inner, h = (b - a) / 2, m = (a + b) / 2;
-                    for (int k = 0; k < 8; k++) { Array.Clear(value, 0, count); g(m + h * Quadrature.X[k], v, value); for (int c = 0; c < count; c++) r[c] += Quadrature.W[k] * h * value[c]; }
+                    var sub = Cuts(cuts[i], cuts[i + 1], inner).ToList();
+                    for (int p = 0; p + 1 < sub.Count; p++)
+                    {
+                        double h = (sub[p + 1] - sub[p]) / 2, m = (sub[p] + sub[p + 1]) / 2;
+                        for (int k = 0; k < 8; k++) { Array.Clear(value, 0, count); g(m + h * Quadrature.X[k], v, value); for (int c = 0; c < count; c++) r[c] += Quadrature.W[k] * h * value[c]; }
+                    }
                 }
                 return r;
             }
@@ -162,13 +168,17 @@ namespace Rhino.Geometry
                 for (int i = 0; i + 1 < cs.Length; i++)
                 {
                     double du = cs[i + 1].X - cs[i].X, dv = cs[i + 1].Y - cs[i].Y; if (dv == 0) continue;
+                    var ts = new List<double> { 0, 1 };
+                    if (du != 0) ts.AddRange(bu.Select(x => (x - cs[i].X) / du)); ts.AddRange(bv.Select(y => (y - cs[i].Y) / dv));
+                    ts = ts.Where(t => t >= 0 && t <= 1).Distinct().OrderBy(t => t).ToList();
                     int pieces = flat ? 1 : Math.Max(1, (int)Math.Ceiling(8 * Math.Sqrt(du * du + dv * dv) / diag));
-                    for (int p = 0; p < pieces; p++)
-                        for (int k = 0; k < 8; k++)
-                        {
-                            double t = (p + (Quadrature.X[k] + 1) / 2) / pieces, w = Quadrature.W[k] / 2 / pieces * dv;
-                            var r = G(cs[i].X + du * t, cs[i].Y + dv * t); for (int c = 0; c < count; c++) sum[c] += w * r[c];
-                        }
+                    for (int j = 0; j + 1 < ts.Count; j++)
+                        foreach (var (a, b) in Cuts(ts[j], ts[j + 1], pieces).Zip(Cuts(ts[j], ts[j + 1], pieces).Skip(1), (a, b) => (a, b)))
+                            for (int k = 0; k < 8; k++)
+                            {
+                                double t = (a + b) / 2 + (b - a) / 2 * Quadrature.X[k], w = Quadrature.W[k] * (b - a) / 2 * dv;
+                                var r = G(cs[i].X + du * t, cs[i].Y + dv * t); for (int c = 0; c < count; c++) sum[c] += w * r[c];
+                            }
                 }
             }
             return sum;

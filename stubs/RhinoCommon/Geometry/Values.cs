@@ -195,6 +195,14 @@ namespace Rhino.Geometry
     {
         public Circle BaseCircle; public double TotalHeight;
         public Cylinder(Circle baseCircle, double height) { BaseCircle = baseCircle; TotalHeight = height; }
-        public Brep ToBrep(bool capBottom, bool capTop) => throw new NotImplementedException("Cylinder.ToBrep");
+        /// <summary>The side swept from the base circle, and caps facing out.</summary>
+        public Brep ToBrep(bool capBottom, bool capTop)
+        {
+            var axis = BaseCircle.Plane.Normal * TotalHeight; var side = new ExtrusionSurface(BaseCircle.ToNurbsCurve(), axis); var b = new Brep();
+            b.AddFace(side, Brep.Rectangle(side.Domain(0), side.Domain(1))); double tolerance = Math.Min(0.001, BaseCircle.Radius * 1e-4);
+            if (capBottom) { var cap = Brep.CreatePlanarBreps(new[] { BaseCircle.ToNurbsCurve() }, tolerance)[0].FaceList[0]; b.AddFace(cap.Surface, cap.Region, true); }
+            if (capTop) { var c = BaseCircle; c.Plane.Origin += axis; var cap = Brep.CreatePlanarBreps(new[] { c.ToNurbsCurve() }, tolerance)[0].FaceList[0]; b.AddFace(cap.Surface, cap.Region); }
+            return b;
+        }
     }
 }
