@@ -34,6 +34,10 @@ namespace TopNotch.Tests
             return Capture(() => { HostUtils.Idle(); RhinoApp.RunScript(command, false); });
         }
         internal static RhinoDoc Doc => RhinoDoc.ActiveDoc;
+        /// <summary>Empties the document, so that each test picks only what it made.</summary>
+        internal static void Clear() { foreach (var o in Doc.Objects.ToList()) { Doc.Objects.Unlock(o.Id, true); Doc.Objects.Delete(o.Id, true); } }
+        internal static Rhino.DocObjects.RhinoObject Named(string name) => Doc.Objects.Single(o => o.Attributes.Name == name);
+        internal static double Area(string name) => Rhino.Geometry.AreaMassProperties.Compute((Rhino.Geometry.Brep)Named(name).Geometry).Area;
         /// <summary>Acts on the first open window with this caption once it shows, the way a user would.</summary>
         internal static void WhenShown(string caption, Action<Form> act)
         {

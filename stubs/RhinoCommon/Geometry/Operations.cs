@@ -86,6 +86,7 @@ namespace Rhino.Geometry
             var axis = side.Direction; var caps = new List<BrepFace>();
             foreach (var f in firstBrep.FaceList)
             {
+                if (f.Surface is ExtrusionSurface wall && Math.Abs(wall.Direction * axis) > 0.99999) continue;
                 if (!f.TryGetPlane(out var p, tolerance)) return null;
                 if (Math.Abs(p.Normal * axis) > 0.99999) caps.Add(f); else if (Math.Abs(p.Normal * axis) > 1e-5) return null;
             }
