@@ -88,7 +88,6 @@ namespace Rhino.Geometry
             return best;
         }
 
-        public Brep[] Split(Brep cutter, double intersectionTolerance) => throw new NotImplementedException("Brep.Split");
         public bool MergeCoplanarFaces(double tolerance, double angleTolerance) => throw new NotImplementedException("Brep.MergeCoplanarFaces");
         public Curve[] DuplicateNakedEdgeCurves(bool outer, bool inner) => throw new NotImplementedException("Brep.DuplicateNakedEdgeCurves");
         public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance) => CreatePlanarBreps(new[] { inputLoop }, tolerance);

@@ -125,6 +125,52 @@ namespace Rhino.Geometry
             return brep;
         }
 
+        /// <summary>
+        /// Splits the faces by a cylinder: points of its circle are carried along its axis onto each face's surface, the
+        /// region inside that outline and the region outside it become pieces, and the pieces come back as connected
+        /// breps (the inside ones apart from the outside ones). None when nothing is split.
+        /// </summary>
+        public Brep[] Split(Brep cutter, double intersectionTolerance)
+        {
+            var side = cutter.FaceList.Select(f => f.Surface).OfType<ExtrusionSurface>().FirstOrDefault(x => x.Profile is NurbsCurve n && n.Circle != null);
+            if (side == null) return new Brep[0];
+            var circle = ((NurbsCurve)side.Profile).Polygon(intersectionTolerance);
+            Brep inside = new Brep { Tolerance = Tolerance }, outside = new Brep { Tolerance = Tolerance }; bool split = false;
+            foreach (var f in FaceList)
+            {
+                var shadow = Shadow(f.Surface, circle, side.Direction); if (shadow == null) continue;
+                var a = Polygons(f.Region.Intersection(shadow)).ToList(); var b = Polygons(f.Region.Difference(shadow)).ToList();
+                if (a.Count == 0 || b.Count == 0) { (a.Count == 0 ? outside : inside).AddFace((Surface)f.Surface.Duplicate(), (Polygon)f.Region.Copy(), f.Reversed); continue; }
+                split = true;
+                foreach (var p in a) inside.AddFace((Surface)f.Surface.Duplicate(), p, f.Reversed);
+                foreach (var p in b) outside.AddFace((Surface)f.Surface.Duplicate(), p, f.Reversed);
+            }
+            if (!split) return new Brep[0];
+            return inside.GetConnectedComponents().Concat(outside.GetConnectedComponents()).ToArray();
+        }
+        /// <summary>The outline in (u,v) where lines through the points along the axis meet the surface (Newton on S(u,v) = p + s·axis, the surface extended past its domain).</summary>
+        static Polygon Shadow(Surface surface, List<Point3d> points, Vector3d axis)
+        {
+            var uv = new List<Coordinate>(); surface.ClosestPoint(points[0], out double u, out double v);
+            foreach (var p in points)
+            {
+                bool done = false;
+                for (int k = 0; k < 60 && !done; k++)
+                {
+                    surface.Evaluate(u, v, out var q, out var su, out var sv); var r = p - q; var n = Vector3d.CrossProduct(su, sv);
+                    double det = n * axis; if (Math.Abs(det) < 1e-300) return null;
+                    // Cramer's rule on su·du + sv·dv - axis·ds = r.
+                    double du = Vector3d.CrossProduct(r, sv) * axis / det, dv = Vector3d.CrossProduct(su, r) * axis / det;
+                    u += du; v += dv; done = Math.Abs(du) + Math.Abs(dv) <= 1e-13 * (1 + Math.Abs(u) + Math.Abs(v));
+                }
+                if (!done) return null;
+                uv.Add(new Coordinate(u, v));
+            }
+            uv[uv.Count - 1] = uv[0].Copy();
+            var shadow = Factory.CreatePolygon(uv.ToArray());
+            return shadow.IsValid ? shadow : Polygons(shadow.Buffer(0)).OrderBy(x => -x.Area).FirstOrDefault();
+        }
+
         /// <summary>Flood fill over interior edges: one brep for each set of faces that meet.</summary>
         public Brep[] GetConnectedComponents()
         {
@@ -148,15 +194,15 @@ namespace Rhino.Geometry
             var ray = new Vector3d(0.5477, 0.6193, 0.5627); ray.Unitize(); int crossings = 0;
             foreach (var f in FaceList)
             {
-                var hits = new List<Point3d>();
-                if (f.TryGetPlane(out var p, 1e-9)) { double dn = ray * p.Normal; if (Math.Abs(dn) > 1e-12) { double t = (p.Origin - point) * p.Normal / dn; if (t > 0) hits.Add(point + ray * t); } }
-                else if (f.Surface is ExtrusionSurface s) hits.AddRange(RayExtrusion(point, ray, s));
-                foreach (var h in hits) if (f.Surface.Invert(h, out double u, out double v) && f.IsPointOnFace(u, v, tolerance) != PointFaceRelation.Exterior) crossings++;
+                var hits = new List<(double u, double v)>();
+                if (f.Surface is ExtrusionSurface s) hits.AddRange(RayExtrusion(point, ray, s));
+                else if (f.TryGetPlane(out var p, 1e-9)) { double dn = ray * p.Normal; if (Math.Abs(dn) > 1e-12) { double t = (p.Origin - point) * p.Normal / dn; if (t > 0 && f.Surface.Invert(point + ray * t, out double u, out double v)) hits.Add((u, v)); } }
+                crossings += hits.Count(h => f.IsPointOnFace(h.u, h.v, tolerance) != PointFaceRelation.Exterior);
             }
             return crossings % 2 == 1;
         }
-        /// <summary>Where a ray meets a swept surface: crossings of its profile's polygon, seen along the sweep.</summary>
-        static IEnumerable<Point3d> RayExtrusion(Point3d o, Vector3d d, ExtrusionSurface s)
+        /// <summary>Where a ray meets a swept surface, as (u,v): crossings of its profile's polygon, seen along the sweep.</summary>
+        static IEnumerable<(double, double)> RayExtrusion(Point3d o, Vector3d d, ExtrusionSurface s)
         {
             var n = s.Direction; var pl = new Plane(s.Profile.PointAtStart, n); var ts = s.Profile.Samples().ToList();
             pl.ClosestParameter(o, out double ox, out double oy); var dd = d - n * (d * n); var x = dd * pl.XAxis; var y = dd * pl.YAxis;
@@ -165,7 +211,7 @@ namespace Rhino.Geometry
                 pl.ClosestParameter(s.Profile.PointAt(ts[i]), out double ax, out double ay); pl.ClosestParameter(s.Profile.PointAt(ts[i + 1]), out double bx, out double by);
                 double det = x * (ay - by) - y * (ax - bx); if (Math.Abs(det) < 1e-300) continue;
                 double t = ((ax - ox) * (ay - by) - (ay - oy) * (ax - bx)) / det, w = (x * (ay - oy) - y * (ax - ox)) / det;
-                if (t > 0 && w >= 0 && w < 1) yield return o + d * t;
+                if (t > 0 && w >= 0 && w < 1) { double u = ts[i] + (ts[i + 1] - ts[i]) * w; yield return (u, (o + d * t - s.Profile.PointAt(u)) * n); }
             }
         }
     }

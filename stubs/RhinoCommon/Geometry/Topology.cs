@@ -28,8 +28,12 @@ namespace Rhino.Geometry
                 bool outer = true;
                 foreach (var r in f.Rings)
                 {
-                    var uv = r.Coordinates.Take(r.Coordinates.Length - 1).Select(c => c.Copy()).ToList();
-                    rings.Add(new Ring { Face = f, Type = outer ? BrepLoopType.Outer : BrepLoopType.Inner, Uv = uv, Xyz = uv.Select(c => f.PointAt(c.X, c.Y)).ToList() }); outer = false;
+                    var uv = new List<Coordinate>(); var xyz = new List<Point3d>();
+                    // Vertices that all but repeat the one before them (left by region cuts) would give noise for a direction.
+                    bool Repeats(Coordinate a, Point3d pa, Coordinate b, Point3d pb) => pa.DistanceTo(pb) <= tol * 1e-3 && f.PointAt((a.X + b.X) / 2, (a.Y + b.Y) / 2).DistanceTo(pa) <= tol * 1e-3;
+                    foreach (var c in r.Coordinates.Take(r.Coordinates.Length - 1)) { var p = f.PointAt(c.X, c.Y); if (xyz.Count == 0 || !Repeats(uv[uv.Count - 1], xyz[xyz.Count - 1], c, p)) { uv.Add(c.Copy()); xyz.Add(p); } }
+                    if (xyz.Count > 1 && Repeats(uv[uv.Count - 1], xyz[xyz.Count - 1], uv[0], xyz[0])) { uv.RemoveAt(uv.Count - 1); xyz.RemoveAt(xyz.Count - 1); }
+                    rings.Add(new Ring { Face = f, Type = outer ? BrepLoopType.Outer : BrepLoopType.Inner, Uv = uv, Xyz = xyz }); outer = false;
                 }
             }
             SplitAtJunctions(rings, tol);
@@ -124,9 +128,10 @@ namespace Rhino.Geometry
                         var q = vertices[j].p; if (q.DistanceTo(a) <= tol || q.DistanceTo(b) <= tol) continue;
                         if (q.Y < Math.Min(a.Y, b.Y) - pad || q.Y > Math.Max(a.Y, b.Y) + pad || q.Z < Math.Min(a.Z, b.Z) - pad || q.Z > Math.Max(a.Z, b.Z) + pad) continue;
                         Point3d At(double s) => r.Face.PointAt(ua.X + (ub.X - ua.X) * s, ua.Y + (ub.Y - ua.Y) * s);
-                        double lo2 = 0, hi2 = 1, g = (Math.Sqrt(5) - 1) / 2;
-                        for (int k = 0; k < 80; k++) { double x1 = hi2 - g * (hi2 - lo2), x2 = lo2 + g * (hi2 - lo2); if (At(x1).DistanceTo(q) < At(x2).DistanceTo(q)) hi2 = x2; else lo2 = x1; }
-                        double t = (lo2 + hi2) / 2;
+                        // A curved image may come near q more than once: the search starts from the nearest of some samples.
+                        int n = flat ? 1 : 64;
+                        double t = Enumerable.Range(0, n + 1).OrderBy(k => At((double)k / n).DistanceTo(q)).Take(2)
+                            .Select(k => Curve.Refine(x => At(x).DistanceTo(q), Math.Max(0, (k - 1.0) / n), Math.Min(1, (k + 1.0) / n))).OrderBy(x => At(x).DistanceTo(q)).First();
                         if (At(t).DistanceTo(q) <= tol && t > 0 && t < 1 && !inside.Any(x => x.p.DistanceTo(q) <= tol)) inside.Add((t, new Coordinate(ua.X + (ub.X - ua.X) * t, ua.Y + (ub.Y - ua.Y) * t), At(t)));
                     }
                     if (inside.Count == 0) continue;
