@@ -76,6 +76,7 @@ namespace Rhino.Geometry
         public override BoundingBox GetBoundingBox(bool accurate) { var box = BoundingBox.Empty; foreach (var f in FaceList) box.Union(f.GetBoundingBox(accurate)); return box; }
 
         /// <summary>The nearest point of any face: its surface's when that lies on the face, else its nearest edge's.</summary>
+        static double BoxDistance(BoundingBox b, Point3d p) => new Vector3d(Math.Max(0, Math.Max(b.Min.X - p.X, p.X - b.Max.X)), Math.Max(0, Math.Max(b.Min.Y - p.Y, p.Y - b.Max.Y)), Math.Max(0, Math.Max(b.Min.Z - p.Z, p.Z - b.Max.Z))).Length;
         public Point3d ClosestPoint(Point3d testPoint)
         {
             Point3d best = Point3d.Unset; double d = double.MaxValue;
@@ -84,17 +85,12 @@ namespace Rhino.Geometry
                 if (f.Surface.ClosestPoint(testPoint, out double u, out double v) && f.IsPointOnFace(u, v) != PointFaceRelation.Exterior)
                 { var p = f.PointAt(u, v); if (p.DistanceTo(testPoint) < d) { d = p.DistanceTo(testPoint); best = p; } }
             }
-            foreach (var e in Topo.Edges) if (e.ClosestPoint(testPoint, out double t)) { var p = e.PointAt(t); if (p.DistanceTo(testPoint) < d) { d = p.DistanceTo(testPoint); best = p; } }
+            // An edge whose box is farther than the best point so far cannot hold a nearer one.
+            foreach (var e in Topo.Edges) if (BoxDistance(e.Box, testPoint) < d && e.ClosestPoint(testPoint, out double t)) { var p = e.PointAt(t); if (p.DistanceTo(testPoint) < d) { d = p.DistanceTo(testPoint); best = p; } }
             return best;
         }
 
-        public bool MergeCoplanarFaces(double tolerance, double angleTolerance) => throw new NotImplementedException("Brep.MergeCoplanarFaces");
-        public Curve[] DuplicateNakedEdgeCurves(bool outer, bool inner) => throw new NotImplementedException("Brep.DuplicateNakedEdgeCurves");
         public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance) => CreatePlanarBreps(new[] { inputLoop }, tolerance);
-        public static Brep MergeSurfaces(Brep brep0, Brep brep1, double tolerance, double angleToleranceRadians, Point2d point0, Point2d point1, double roundness, bool smooth)
-            => throw new NotImplementedException("Brep.MergeSurfaces");
-        public static Brep CreatePatch(IEnumerable<GeometryBase> geometry, Surface startingSurface, int uSpans, int vSpans, bool trim, bool tangency, double pointSpacing, double flexibility, double surfacePull, bool[] fixEdges, double tolerance)
-            => throw new NotImplementedException("Brep.CreatePatch");
     }
 
     public partial class BrepFace : Surface
@@ -122,6 +118,7 @@ namespace Rhino.Geometry
         public override bool Transform(Transform xform) { Surface.Transform(xform); Brep.Changed(); return true; }
         public override GeometryBase Duplicate() => DuplicateFace(false);
         public override NurbsSurface ToNurbsSurface() => Surface.ToNurbsSurface();
+        public override Curve IsoCurve(int direction, double constantParameter) => Surface.IsoCurve(direction, constantParameter);
         public Brep DuplicateFace(bool duplicateMeshes) { var b = new Brep { Tolerance = Brep.Tolerance }; b.AddFace((Surface)Surface.Duplicate(), (Polygon)Region.Copy(), Reversed); return b; }
         public BrepLoop OuterLoop => Brep.Topo.Loops.First(l => l.Face == this && l.LoopType == BrepLoopType.Outer);
 
@@ -152,7 +149,6 @@ namespace Rhino.Geometry
             }
             return box;
         }
-        public Brep Split(IEnumerable<Curve> curves, double tolerance) => throw new NotImplementedException("BrepFace.Split");
     }
 
     public sealed class BrepFaceList : IEnumerable<BrepFace>
@@ -207,6 +203,7 @@ namespace Rhino.Geometry
         readonly PolylineOnSurface shape;
         internal BrepEdge(BrepTrim first) { TrimList.Add(first); shape = new PolylineOnSurface(first.Face.Surface, first.Uv); }
         public int EdgeIndex { get; internal set; }
+        BoundingBox? box; internal BoundingBox Box => box ?? (box = GetBoundingBox(true)).Value;
         public EdgeAdjacency Valence => TrimList.Count == 1 ? EdgeAdjacency.Naked : TrimList.Count == 2 ? EdgeAdjacency.Interior : EdgeAdjacency.NonManifold;
         public int[] TrimIndices() => TrimList.Select(t => t.TrimIndex).ToArray();
         public int[] AdjacentFaces() => TrimList.Select(t => t.Face.FaceIndex).ToArray();

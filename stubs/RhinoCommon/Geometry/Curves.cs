@@ -33,7 +33,7 @@ namespace Rhino.Geometry
         public override GeometryBase Duplicate() => new Point(Location);
     }
 
-    public abstract class Curve : GeometryBase
+    public abstract partial class Curve : GeometryBase
     {
         public abstract Interval Domain { get; }
         public abstract Point3d PointAt(double t);
@@ -191,7 +191,6 @@ namespace Rhino.Geometry
             }
             return best <= maximumDistance;
         }
-        public Curve[] OffsetOnSurface(BrepFace face, double distance, double fittingTolerance) => throw new NotImplementedException("Curve.OffsetOnSurface");
 
         /// <summary>Chains curves end to end within the tolerance, reversing pieces as needed.</summary>
         public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance)
@@ -219,7 +218,6 @@ namespace Rhino.Geometry
             return result.ToArray();
         }
         public static Curve ProjectToPlane(Curve curve, Plane plane) => new ProjectedCurve(curve.DuplicateCurve(), plane);
-        public static Curve[] PullToBrepFace(Curve curve, BrepFace face, double tolerance) => throw new NotImplementedException("Curve.PullToBrepFace");
     }
 
     /// <summary>Curves made from other curves: a part, the reverse, a projection onto a plane, and a chain.</summary>

@@ -68,7 +68,7 @@ namespace Rhino.Geometry
             var a = Domain(0); var b = Domain(1);
             for (int i = 0; i <= 8; i++) for (int j = 0; j <= 8; j++) yield return PointAt(a.ParameterAt(i / 8.0), b.ParameterAt(j / 8.0));
         }
-        public virtual NurbsSurface ToNurbsSurface() => throw new NotImplementedException("Surface.ToNurbsSurface");
+        public virtual NurbsSurface ToNurbsSurface() => throw new NotSupportedException("This surface has no NURBS form here.");
         public Brep ToBrep() => Brep.FromSurface((Surface)Duplicate());
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(ShapePoints());
     }
@@ -102,7 +102,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A non-rational tensor-product B-spline surface with clamped knots.</summary>
-    public sealed class NurbsSurface : Surface
+    public sealed partial class NurbsSurface : Surface
     {
         double[] ku, kv; int pu, pv; Point3d[,] cv;
         internal static NurbsSurface Create(double[] knotsU, double[] knotsV, int degreeU, int degreeV, Point3d[,] points)
@@ -170,6 +170,5 @@ namespace Rhino.Geometry
         public override bool Transform(Transform xform) { for (int i = 0; i < cv.GetLength(0); i++) for (int j = 0; j < cv.GetLength(1); j++) cv[i, j].Transform(xform); return true; }
         public override GeometryBase Duplicate() => Create((double[])ku.Clone(), (double[])kv.Clone(), pu, pv, (Point3d[,])cv.Clone());
         public override NurbsSurface ToNurbsSurface() => (NurbsSurface)Duplicate();
-        public bool EpsilonEquals(NurbsSurface other, double epsilon) => throw new NotImplementedException("NurbsSurface.EpsilonEquals");
     }
 }
