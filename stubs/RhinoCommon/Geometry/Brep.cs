@@ -211,6 +211,7 @@ namespace Rhino.Geometry
         public override Interval Domain => shape.Domain;
         internal override double[] Breaks() => shape.Breaks();
         internal override int SpanSamples => shape.SpanSamples;
+        internal override bool ByLength => shape.ByLength;
         public override Point3d PointAt(double t) => shape.PointAt(t);
         public override bool Transform(Transform xform) => throw new NotSupportedException("Transform a duplicate of the edge.");
         public override GeometryBase Duplicate() => shape.Duplicate();
@@ -228,6 +229,7 @@ namespace Rhino.Geometry
         public override Interval Domain => new Interval(0, cumulative[cumulative.Length - 1]);
         internal override double[] Breaks() => cumulative;
         internal override int SpanSamples => flat ? 1 : 16;
+        internal override bool ByLength => flat;
         public override Point3d PointAt(double t)
         {
             int i = Array.BinarySearch(cumulative, t); if (i >= 0) return points[Math.Min(i, points.Length - 1)];

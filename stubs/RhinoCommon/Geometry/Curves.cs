@@ -60,39 +60,41 @@ namespace Rhino.Geometry
             var v = PointAt(b) - PointAt(a); v.Unitize(); return v;
         }
 
-        /// <summary>Length by Gauss-Legendre quadrature of the speed over each smooth span.</summary>
-        public virtual double GetLength() => LengthBetween(Domain.T0, Domain.T1);
+        /// <summary>Length by Gauss-Legendre quadrature of the speed between samples of each smooth span.</summary>
+        public virtual double GetLength() { var ts = Samples().ToList(); double sum = 0; for (int i = 0; i + 1 < ts.Count; i++) sum += LengthBetween(ts[i], ts[i + 1]); return sum; }
+        /// <summary>True where the parameter is proportional to arc length.</summary>
+        internal virtual bool ByLength => false;
         internal double LengthBetween(double t0, double t1)
         {
             double sum = 0; var b = Breaks().Where(x => x > Math.Min(t0, t1) && x < Math.Max(t0, t1)).ToList(); b.Insert(0, Math.Min(t0, t1)); b.Add(Math.Max(t0, t1));
-            for (int i = 0; i + 1 < b.Count; i++) for (int k = 0; k < 8; k++)
-                {
-                    double a = b[i] + (b[i + 1] - b[i]) * k / 8, c = b[i] + (b[i + 1] - b[i]) * (k + 1) / 8;
-                    sum += Quadrature.Integrate(a, c, t => Speed(t));
-                }
+            for (int i = 0; i + 1 < b.Count; i++) sum += Quadrature.Integrate(b[i], b[i + 1], Speed);
             return sum;
         }
         double Speed(double t) { var d = Domain; double h = Math.Max(Math.Abs(d.Length), 1e-9) * 1e-6; return (PointAt(Math.Min(d.Max, t + h)) - PointAt(Math.Max(d.Min, t - h))).Length / (Math.Min(d.Max, t + h) - Math.Max(d.Min, t - h)); }
 
         public Point3d PointAtNormalizedLength(double length)
         {
-            double total = GetLength(), target = total * length; var d = Domain; double lo = d.T0, hi = d.T1;
             if (length <= 0) return PointAtStart; if (length >= 1) return PointAtEnd;
-            for (int i = 0; i < 60; i++) { double mid = (lo + hi) / 2; if (LengthBetween(d.T0, mid) < target) lo = mid; else hi = mid; }
+            if (ByLength) return PointAt(Domain.ParameterAt(length));
+            var ts = Samples().ToList(); var cum = new double[ts.Count];
+            for (int i = 1; i < ts.Count; i++) cum[i] = cum[i - 1] + LengthBetween(ts[i - 1], ts[i]);
+            double target = cum[cum.Length - 1] * length; int k = Math.Max(1, Array.FindIndex(cum, c => c >= target)); double lo = ts[k - 1], hi = ts[k], rest = target - cum[k - 1];
+            for (int i = 0; i < 60 && hi - lo > 1e-15 * (1 + Math.Abs(hi)); i++) { double mid = (lo + hi) / 2; if (LengthBetween(ts[k - 1], mid) < rest) lo = mid; else hi = mid; }
             return PointAt((lo + hi) / 2);
         }
 
-        /// <summary>Samples each smooth span, refines the best sample by golden-section search, then polishes it with secant steps.</summary>
+        /// <summary>Samples each smooth span, refines the two best samples by golden-section search, then polishes with secant steps.</summary>
         public virtual bool ClosestPoint(Point3d testPoint, out double t)
         {
-            var b = Breaks(); double best = double.MaxValue; t = Domain.T0;
-            for (int i = 0; i + 1 < b.Length; i++)
+            var b = Breaks(); var ts = new List<double>();
+            for (int i = 0; i + 1 < b.Length; i++) for (int k = 0; k < SpanSamples * 4; k++) ts.Add(b[i] + (b[i + 1] - b[i]) * k / (SpanSamples * 4));
+            ts.Add(b[b.Length - 1]);
+            var d = ts.Select(x => PointAt(x).DistanceTo(testPoint)).ToList(); double best = double.MaxValue; t = Domain.T0;
+            foreach (int k in Enumerable.Range(0, ts.Count).OrderBy(i => d[i]).Take(2))
             {
-                int n = SpanSamples * 4; double step = (b[i + 1] - b[i]) / n, s0 = b[i], d0 = double.MaxValue;
-                for (int k = 0; k <= n; k++) { double s = b[i] + step * k, d = PointAt(s).DistanceTo(testPoint); if (d < d0) { d0 = d; s0 = s; } }
-                double m = Refine(x => PointAt(x).DistanceTo(testPoint), Math.Max(b[i], s0 - step), Math.Min(b[i + 1], s0 + step));
-                if (SpanSamples > 1) m = Polish(testPoint, m, b[i], b[i + 1]);
-                double dm = PointAt(m).DistanceTo(testPoint); if (dm > d0) { dm = d0; m = s0; }
+                double lo = ts[Math.Max(0, k - 1)], hi = ts[Math.Min(ts.Count - 1, k + 1)], m = Refine(x => PointAt(x).DistanceTo(testPoint), lo, hi);
+                if (SpanSamples > 1) m = Polish(testPoint, m, lo, hi);
+                double dm = PointAt(m).DistanceTo(testPoint); if (dm > d[k]) { dm = d[k]; m = ts[k]; }
                 if (dm < best) { best = dm; t = m; }
             }
             return true;
@@ -282,6 +284,7 @@ namespace Rhino.Geometry
         public override Point3d PointAt(double t) { double s = domain.NormalizedParameterAt(t); return from + (to - from) * s; }
         internal override int SpanSamples => 1;
         public override double GetLength() => from.DistanceTo(to);
+        internal override bool ByLength => true;
         public override bool ClosestPoint(Point3d p, out double t)
         {
             var d = to - from; double l = d * d; double s = l == 0 ? 0 : Math.Max(0, Math.Min(1, ((p - from) * d) / l)); t = domain.ParameterAt(s); return true;
@@ -304,6 +307,7 @@ namespace Rhino.Geometry
         internal override double[] Breaks() => circle != null ? new[] { domain.T0, domain.T1 } : Enumerable.Range(0, points.Count).Select(i => (double)i).ToArray();
         internal override int SpanSamples => circle != null ? 256 : 1;
         public override bool IsClosed => circle != null || base.IsClosed;
+        internal override bool ByLength => circle != null;
         /// <summary>A circle as a polygon whose sagitta is at most a tenth of the tolerance.</summary>
         internal override List<Point3d> Polygon(double tolerance)
         {

@@ -29,7 +29,7 @@ namespace Rhino.Geometry
         /// <summary>A grid search, then Gauss-Newton steps kept inside the domain.</summary>
         public virtual bool ClosestPoint(Point3d testPoint, out double u, out double v)
         {
-            var a = Domain(0); var b = Domain(1); const int n = 16; double best = double.MaxValue; u = a.T0; v = b.T0;
+            var a = Domain(0); var b = Domain(1); const int n = 8; double best = double.MaxValue; u = a.T0; v = b.T0;
             for (int i = 0; i <= n; i++) for (int j = 0; j <= n; j++)
                 {
                     double s = a.ParameterAt((double)i / n), t = b.ParameterAt((double)j / n), d = PointAt(s, t).DistanceTo(testPoint);
@@ -154,6 +154,14 @@ namespace Rhino.Geometry
         internal override void Evaluate(double u, double v, out Point3d p, out Vector3d du, out Vector3d dv)
         {
             int nu = cv.GetLength(0), nv = cv.GetLength(1), su = Span(ku, pu, nu, u), sv = Span(kv, pv, nv, v);
+            if (pu == 1 && pv == 1)
+            {
+                // Bilinear within the span: the common case of corner-point faces, without the general basis.
+                double lu = ku[su + 1] - ku[su], lv = kv[sv + 1] - kv[sv], s = (u - ku[su]) / lu, t = (v - kv[sv]) / lv;
+                Vector3d c00 = (Vector3d)cv[su - 1, sv - 1], c10 = (Vector3d)cv[su, sv - 1], c01 = (Vector3d)cv[su - 1, sv], c11 = (Vector3d)cv[su, sv];
+                p = (Point3d)(c00 * ((1 - s) * (1 - t)) + c10 * (s * (1 - t)) + c01 * ((1 - s) * t) + c11 * (s * t));
+                du = ((c10 - c00) * (1 - t) + (c11 - c01) * t) / lu; dv = ((c01 - c00) * (1 - s) + (c11 - c10) * s) / lv; return;
+            }
             double[] bu = new double[pu + 1], du1 = new double[pu + 1], bv = new double[pv + 1], dv1 = new double[pv + 1];
             Basis(ku, pu, su, u, bu, du1); Basis(kv, pv, sv, v, bv, dv1);
             double x = 0, y = 0, z = 0; du = Vector3d.Zero; dv = Vector3d.Zero;
