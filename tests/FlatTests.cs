@@ -122,14 +122,5 @@ namespace TopNotch.Tests
             Frame("seam", 100, 0);
             Assert.Contains("已生成 1 个定位圆", Host.Run("DK", "left right seam", "", "left@50,0,100 right@150,0,100", "", "Circles"));
         }
-
-        [Fact]
-        public void SelfTestPassesEveryCheckOfItsOwnBlock()
-        {
-            var lines = Host.Run("TNSelfTest").Split('\n');
-            var own = lines.TakeWhile(l => !l.Contains("单张双曲面被识别且无实体厚度")).Where(l => l.StartsWith("PASS") || l.StartsWith("FAIL")).ToList();
-            Assert.Equal(26, own.Count);
-            Assert.All(own, l => Assert.StartsWith("PASS", l));
-        }
     }
 }

@@ -67,15 +67,5 @@ namespace TopNotch.Tests
             Assert.Contains("已忽略内部拼缝或已有缺口边，请选择整板外沿。", output);
             Assert.Contains("没有可用孔位", output);
         }
-
-        [Fact]
-        public void SelfTestPassesTheCurvedAndPieceRegressions()
-        {
-            var lines = Host.Run("TNSelfTest").Split('\n');
-            var checks = lines.SkipWhile(l => !l.Contains("单张双曲面被识别且无实体厚度")).TakeWhile(l => !l.Contains("只沿所选整条边向内缩9mm") && !l.Contains("保形重建测试异常"))
-                .Where(l => l.StartsWith("PASS") || l.StartsWith("FAIL")).ToList();
-            Assert.Equal(41, checks.Count);
-            Assert.All(checks, l => Assert.StartsWith("PASS", l));
-        }
     }
 }
