@@ -9,8 +9,8 @@ using Rhino.Geometry;
 namespace Rhino.DocObjects
 {
     [Flags]
-    public enum ObjectType : uint { None = 0, Point = 1, Curve = 4, Surface = 8, Brep = 16, Mesh = 32, PolysrfFilter = 0x200000, EdgeFilter = 0x400000, Extrusion = 0x40000000, AnyObject = 0xFFFFFFFF }
-    public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1, ColorFromMaterial = 2, ColorFromParent = 3 }
+    public enum ObjectType : uint { None = 0, Curve = 4, Surface = 8, Brep = 16, PolysrfFilter = 0x200000, Extrusion = 0x40000000, AnyObject = 0xFFFFFFFF }
+    public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1 }
 
     public sealed class ObjectAttributes
     {
@@ -115,11 +115,10 @@ namespace Rhino.DocObjects.Tables
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public sealed class LayerTable : IEnumerable<Layer>
+    public sealed class LayerTable
     {
         readonly List<Layer> layers = new List<Layer> { new Layer { Name = "Default", Index = 0, FullPath = "Default" } };
         internal LayerTable() { }
-        public int Count => layers.Count;
         public Layer this[int index] => layers[index];
         /// <summary>Adds a layer; -1 when its name is already used under the same parent.</summary>
         public int Add(Layer layer)
@@ -143,22 +142,18 @@ namespace Rhino.DocObjects.Tables
                 if (!l.IsVisible) return false;
             return true;
         }
-        public IEnumerator<Layer> GetEnumerator() => layers.Where(l => l.FullPath != null).GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public sealed class GroupTable
     {
         readonly List<string> names = new List<string>();
         internal GroupTable() { }
-        public int Count => names.Count;
         public int Add(string groupName) { names.Add(groupName); return names.Count - 1; }
-        public int Add() => Add(null);
     }
 
     public sealed class ViewTable
     {
-        internal ViewTable(RhinoDoc doc, bool withView) { if (withView) ActiveView = new RhinoView(doc); }
+        internal ViewTable(bool withView) { if (withView) ActiveView = new RhinoView(); }
         public RhinoView ActiveView { get; }
         /// <summary>Asks each enabled conduit for its bounds and its drawing; nothing is rendered.</summary>
         public void Redraw() { DisplayConduit.DrawAll(); }
@@ -166,14 +161,13 @@ namespace Rhino.DocObjects.Tables
 
     public sealed class RhinoView
     {
-        internal RhinoView(RhinoDoc doc) { ActiveViewport = new RhinoViewport(doc); }
+        internal RhinoView() { ActiveViewport = new RhinoViewport(); }
         public RhinoViewport ActiveViewport { get; }
     }
 
     public sealed class RhinoViewport
     {
-        readonly RhinoDoc doc;
-        internal RhinoViewport(RhinoDoc doc) { this.doc = doc; }
+        internal RhinoViewport() { }
         public Plane ConstructionPlane() => Plane.WorldXY;
         public bool ZoomExtents() => true;
     }

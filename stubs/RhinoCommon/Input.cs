@@ -10,12 +10,12 @@ using Rhino.Runtime;
 
 namespace Rhino.Input
 {
-    public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Option = 3, Number = 4, Point = 5, Object = 7 }
+    public enum GetResult { Cancel = 1, Nothing = 2, Option = 3, Number = 4, Point = 5, Object = 7 }
 }
 
 namespace Rhino.Input.Custom
 {
-    public enum GeometryAttributeFilter { None = 0, OpenCurve = 1, ClosedCurve = 2, EdgeCurve = 4 }
+    public enum GeometryAttributeFilter { None = 0, OpenCurve = 1, EdgeCurve = 4 }
     public delegate bool GetObjectGeometryFilter(RhinoObject rhObject, GeometryBase geometry, ComponentIndex componentIndex);
 
     public abstract class GetBaseClass : IDisposable

@@ -7,7 +7,7 @@ using Rhino.UI;
 
 namespace Rhino
 {
-    public enum UnitSystem { None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Inches = 8, Feet = 9, Custom = 11 }
+    public enum UnitSystem { None = 0, Millimeters = 2, Centimeters = 3, Meters = 4, Custom = 11 }
 
     public static class RhinoMath
     {
@@ -17,8 +17,7 @@ namespace Rhino
         {
             switch (u)
             {
-                case UnitSystem.Microns: return 1e-6; case UnitSystem.Millimeters: return 1e-3; case UnitSystem.Centimeters: return 1e-2;
-                case UnitSystem.Meters: return 1; case UnitSystem.Kilometers: return 1e3; case UnitSystem.Inches: return 0.0254; case UnitSystem.Feet: return 0.3048;
+                case UnitSystem.Millimeters: return 1e-3; case UnitSystem.Centimeters: return 1e-2;
                 default: return 1;
             }
         }
@@ -43,7 +42,7 @@ namespace Rhino
     {
         public static RhinoDoc ActiveDoc { get; internal set; }
         public static RhinoDoc CreateHeadless(string file3dmTemplatePath) => new RhinoDoc(false);
-        internal RhinoDoc(bool views) { Objects = new ObjectTable(this); Layers = new LayerTable(); Groups = new GroupTable(); Views = new ViewTable(this, views); }
+        internal RhinoDoc(bool views) { Objects = new ObjectTable(this); Layers = new LayerTable(); Groups = new GroupTable(); Views = new ViewTable(views); }
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
         public GroupTable Groups { get; }

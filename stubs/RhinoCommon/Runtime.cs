@@ -72,8 +72,8 @@ namespace Rhino.Runtime
 
 namespace Rhino.PlugIns
 {
-    public enum PlugInLoadTime { Disabled, AtStartup, WhenNeeded }
-    public enum LoadReturnCode { Success, ErrorShowDialog, ErrorNoDialog }
+    public enum PlugInLoadTime { AtStartup = 1, WhenNeeded = 2 }
+    public enum LoadReturnCode { Success = 0 }
 
     public abstract class PlugIn
     {
@@ -89,7 +89,7 @@ namespace Rhino.PlugIns
 namespace Rhino.Commands
 {
     public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3 }
-    public enum RunMode { Interactive = 0, Scripted = 1 }
+    public enum RunMode { Interactive = 0 }
 
     public abstract class Command
     {

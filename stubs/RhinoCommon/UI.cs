@@ -9,8 +9,8 @@ using Rhino.Geometry;
 
 namespace Rhino.UI
 {
-    public sealed class ToolbarGroup { public string Name { get; internal set; } public bool Visible { get; set; } }
-    public sealed class Toolbar { public Guid Id { get; internal set; } public string Name { get; internal set; } }
+    public sealed class ToolbarGroup { public bool Visible { get; set; } }
+    public sealed class Toolbar { public Guid Id { get; internal set; } }
 
     public sealed class ToolbarFile
     {
@@ -31,10 +31,9 @@ namespace Rhino.UI
         public ToolbarFile Open(string path)
         {
             var root = XDocument.Load(path).Root;
-            string Name(XElement e) => (string)e.Attribute("name") ?? (string)e.Element("text") ?? "";
             var file = new ToolbarFile { Id = new Guid((string)root.Attribute("guid")), Path = path };
-            file.Toolbars.AddRange(root.Descendants("tool_bar").Select(t => new Toolbar { Id = new Guid((string)t.Attribute("guid")), Name = Name(t) }));
-            file.Groups.AddRange(root.Descendants("tool_bar_group").Select(g => new ToolbarGroup { Name = Name(g) }));
+            file.Toolbars.AddRange(root.Descendants("tool_bar").Select(t => new Toolbar { Id = new Guid((string)t.Attribute("guid")) }));
+            file.Groups.AddRange(root.Descendants("tool_bar_group").Select(g => new ToolbarGroup()));
             files.Add(file); return file;
         }
         public IEnumerator<ToolbarFile> GetEnumerator() => files.GetEnumerator();
@@ -44,7 +43,7 @@ namespace Rhino.UI
 
 namespace Rhino.Display
 {
-    public enum PointStyle { Simple = 1, ControlPoint = 2, ActivePoint = 3 }
+    public enum PointStyle { ActivePoint = 3 }
 
     /// <summary>Draws nothing: the renderer is not rebuilt.</summary>
     public sealed class DisplayPipeline

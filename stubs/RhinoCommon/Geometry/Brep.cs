@@ -99,7 +99,6 @@ namespace Rhino.Geometry
         internal Surface Surface; internal Polygon Region; internal bool Reversed;
         public Brep Brep { get; }
         public int FaceIndex => Brep.FaceList.IndexOf(this);
-        public bool OrientationIsReversed => Reversed;
         /// <summary>The outer ring counter-clockwise in (u,v), the holes clockwise.</summary>
         static Polygon Orient(Polygon p)
         {

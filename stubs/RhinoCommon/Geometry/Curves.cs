@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Rhino.Geometry
 {
-    public enum ComponentIndexType { InvalidType = 0, BrepEdge = 2, BrepFace = 3 }
+    public enum ComponentIndexType { InvalidType = 0, BrepEdge = 2 }
     public struct ComponentIndex
     {
         public ComponentIndexType ComponentIndexType; public int Index;
