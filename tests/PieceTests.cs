@@ -67,5 +67,26 @@ namespace TopNotch.Tests
             Assert.Contains("已忽略内部拼缝或已有缺口边，请选择整板外沿。", output);
             Assert.Contains("没有可用孔位", output);
         }
+
+        [Fact]
+        public void AGroupThatCannotBeRebuiltBlocksOnlyTheSingleSheetPath()
+        {
+            SrfPt("top", "0,0,0", "100,0,0", "100,80,0", "0,80,0"); SrfPt("side", "0,80,0", "100,80,0", "100,80,-50", "0,80,-50");
+            SrfPt("frame", "50,-20,-50", "50,120,-50", "50,120,100", "50,-20,100");
+            var output = Host.Run("DKPieces", "top side", "", "frame", "", "top@50,0,0", "", "");
+            Assert.Contains("该组不能保形重建单面：", output);
+            Assert.Contains("本次未切割：有板材无法保形重建单面。", output);
+            Assert.Equal(8000, Host.Area("top"), 6);
+            Assert.Contains("保留独立板片", Host.Run("DKPieces", "top side", "", "frame", "", "top@50,0,0", "", "KeepPieces"));
+            Assert.Equal(8000 - 12.5 * Math.PI, Host.Area("top"), 2);
+        }
+
+        [Fact]
+        public void AutoRefusesACurvedPanel()
+        {
+            SrfPt("curved", "0,0,0", "200,0,0", "200,80,40", "0,80,0");
+            SrfPt("frame", "25,-20,-50", "25,120,-50", "25,120,100", "25,-20,100");
+            Assert.Contains("双曲板请使用框选开孔，点选实际板边定位。", Host.Run("TNAuto", "curved", "", "frame", "", ""));
+        }
     }
 }

@@ -46,6 +46,7 @@ namespace TopNotch.Tests
             Assert.Equal(19100, Host.Area("panel"), 6);
             Host.Clear();
             SrfPt("l", "0,0,0", "100,0,0", "100,100,0", "0,100,0"); SrfPt("r", "100,0,0", "200,0,0", "200,100,0", "100,100,0");
+            Assert.Contains("选择中包含非外边；请避开碎片内部拼缝。", Host.Run("DKInset9", "", "l r", "", "r@100,50,0", ""));
             Host.Run("DKInset9", "", "l r", "", "r@150,100,0", "");
             Assert.Single(Host.Doc.Objects);
             Assert.Equal(new Point3d(200, 91, 0), Geometry("r").GetBoundingBox(true).Max);

@@ -138,8 +138,9 @@ namespace Rhino.Geometry
             Brep inside = new Brep { Tolerance = Tolerance }, outside = new Brep { Tolerance = Tolerance }; bool split = false;
             foreach (var f in FaceList)
             {
-                var shadow = Shadow(f.Surface, circle, side.Direction); if (shadow == null) continue;
-                var a = Polygons(f.Region.Intersection(shadow)).ToList(); var b = Polygons(f.Region.Difference(shadow)).ToList();
+                // A face that the cylinder's lines never meet (one parallel to the axis) is left whole.
+                var shadow = Shadow(f.Surface, circle, side.Direction);
+                var a = shadow == null ? new List<Polygon>() : Polygons(f.Region.Intersection(shadow)).ToList(); var b = shadow == null ? new List<Polygon> { f.Region } : Polygons(f.Region.Difference(shadow)).ToList();
                 if (a.Count == 0 || b.Count == 0) { (a.Count == 0 ? outside : inside).AddFace((Surface)f.Surface.Duplicate(), (Polygon)f.Region.Copy(), f.Reversed); continue; }
                 split = true;
                 foreach (var p in a) inside.AddFace((Surface)f.Surface.Duplicate(), p, f.Reversed);
