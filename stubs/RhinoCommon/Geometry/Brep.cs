@@ -169,7 +169,6 @@ namespace Rhino.Geometry
     public sealed class BrepTrimList
     {
         readonly List<BrepTrim> trims; internal BrepTrimList(List<BrepTrim> trims) { this.trims = trims; }
-        public int Count => trims.Count;
         public BrepTrim this[int index] => trims[index];
     }
 
@@ -181,7 +180,6 @@ namespace Rhino.Geometry
         public BrepLoop Loop { get; }
         public BrepFace Face => Loop.Face;
         public int TrimIndex { get; internal set; }
-        public BrepEdge Edge => EdgeOf;
         public BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Uv.Select(c => new Point3d(c.X, c.Y, 0)));
     }
 

@@ -226,19 +226,7 @@ namespace Rhino.Geometry
     public abstract partial class Surface
     {
         /// <summary>(u,v) whose point is p, extending the surface past its domain where needed (Gauss-Newton, unclamped).</summary>
-        internal virtual bool Invert(Point3d p, out double u, out double v)
-        {
-            ClosestPoint(p, out u, out v);
-            for (int k = 0; k < 50; k++)
-            {
-                Evaluate(u, v, out var q, out var su, out var sv); var r = p - q;
-                double a11 = su * su, a12 = su * sv, a22 = sv * sv, b1 = su * r, b2 = sv * r, det = a11 * a22 - a12 * a12;
-                if (Math.Abs(det) < 1e-300) return false;
-                double du = (b1 * a22 - b2 * a12) / det, dv = (a11 * b2 - a12 * b1) / det; u += du; v += dv;
-                if (Math.Abs(du) + Math.Abs(dv) <= 1e-14 * (1 + Math.Abs(u) + Math.Abs(v))) break;
-            }
-            return true;
-        }
+        internal virtual bool Invert(Point3d p, out double u, out double v) { ClosestPoint(p, out u, out v); return Newton(p, ref u, ref v, false); }
     }
 }
 

@@ -35,18 +35,27 @@ namespace Rhino.Geometry
                     double s = a.ParameterAt((double)i / n), t = b.ParameterAt((double)j / n), d = PointAt(s, t).DistanceTo(testPoint);
                     if (d < best) { best = d; u = s; v = t; }
                 }
+            Newton(testPoint, ref u, ref v, true); return true;
+        }
+        /// <summary>Gauss-Newton steps toward the point; clamped steps stay inside the domain and stop when they no longer bring the surface nearer.</summary>
+        internal bool Newton(Point3d testPoint, ref double u, ref double v, bool clamp)
+        {
+            var a = Domain(0); var b = Domain(1);
             for (int k = 0; k < 100; k++)
             {
                 Evaluate(u, v, out var p, out var su, out var sv); var r = testPoint - p;
                 double a11 = su * su, a12 = su * sv, a22 = sv * sv, b1 = su * r, b2 = sv * r, det = a11 * a22 - a12 * a12;
-                if (Math.Abs(det) < 1e-300) break;
-                double du = (b1 * a22 - b2 * a12) / det, dv = (a11 * b2 - a12 * b1) / det;
-                double nu = Math.Max(a.Min, Math.Min(a.Max, u + du)), nv = Math.Max(b.Min, Math.Min(b.Max, v + dv));
-                // Along a domain edge the clamped step is retried in the free direction alone.
-                if (nu != u + du && a22 > 0) nv = Math.Max(b.Min, Math.Min(b.Max, v + b2 / a22));
-                if (nv != v + dv && a11 > 0) nu = Math.Max(a.Min, Math.Min(a.Max, u + b1 / a11));
+                if (Math.Abs(det) < 1e-300) return false;
+                double du = (b1 * a22 - b2 * a12) / det, dv = (a11 * b2 - a12 * b1) / det, nu = u + du, nv = v + dv;
+                if (clamp)
+                {
+                    nu = Math.Max(a.Min, Math.Min(a.Max, nu)); nv = Math.Max(b.Min, Math.Min(b.Max, nv));
+                    // Along a domain edge the clamped step is retried in the free direction alone.
+                    if (nu != u + du && a22 > 0) nv = Math.Max(b.Min, Math.Min(b.Max, v + b2 / a22));
+                    if (nv != v + dv && a11 > 0) nu = Math.Max(a.Min, Math.Min(a.Max, u + b1 / a11));
+                    if (PointAt(nu, nv).DistanceTo(testPoint) > PointAt(u, v).DistanceTo(testPoint)) break;
+                }
                 bool done = Math.Abs(nu - u) <= 1e-15 * (1 + Math.Abs(u)) && Math.Abs(nv - v) <= 1e-15 * (1 + Math.Abs(v));
-                if (PointAt(nu, nv).DistanceTo(testPoint) > PointAt(u, v).DistanceTo(testPoint)) break;
                 u = nu; v = nv; if (done) break;
             }
             return true;
