@@ -97,7 +97,6 @@ namespace Rhino.Geometry
     {
         Plane plane; readonly Interval x, y;
         public PlaneSurface(Plane plane, Interval xExtents, Interval yExtents) { this.plane = plane; x = xExtents; y = yExtents; }
-        internal Plane Plane => plane;
         public override Interval Domain(int direction) => direction == 0 ? x : y;
         public override Point3d PointAt(double u, double v) => plane.PointAt(u, v);
         internal override void Evaluate(double u, double v, out Point3d p, out Vector3d du, out Vector3d dv) { p = plane.PointAt(u, v); du = plane.XAxis; dv = plane.YAxis; }
