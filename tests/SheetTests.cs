@@ -51,6 +51,9 @@ namespace TopNotch.Tests
             Assert.Single(Host.Doc.Objects);
             Assert.Equal(new Point3d(200, 91, 0), Geometry("r").GetBoundingBox(true).Max);
             Assert.Equal(18200, Host.Area("r"), 6);
+            SrfPt("t", "0,0,300", "300,0,300", "200,150,300", "100,150,300");
+            Host.Run("DKInset9", "10", "t", "", "t@150,150,300", "");
+            Assert.InRange(Host.Area("t"), 28999.95, 29000.05);
         }
 
         [Fact]

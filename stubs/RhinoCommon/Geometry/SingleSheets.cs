@@ -100,8 +100,8 @@ namespace Rhino.Geometry
             double reach = UvTolerance(Domain(0).Mid, Domain(1).Mid, tolerance) * 10; var lines = new List<NetTopologySuite.Geometries.Geometry> { Region.Boundary };
             foreach (var c in curves)
             {
-                var uv = c.Polygon(tolerance).Select(p => { Surface.Invert(p, out double u, out double v); return new Coordinate(u, v); }).ToList();
-                if (uv.Count < 2) continue;
+                var pts = c.Polygon(tolerance); if (pts.Count < 2) continue;
+                var uv = new List<Coordinate> { Uv(pts[0]) }; for (int i = 1; i < pts.Count; i++) ToUv(pts[i - 1], uv[uv.Count - 1], pts[i], Uv(pts[i]), tolerance, uv, 0);
                 // An open curve is lengthened a little at both ends, so that a chord that ends on the boundary crosses it.
                 if (!c.IsClosed) { uv.Insert(0, Along(uv[1], uv[0], reach)); uv.Add(Along(uv[uv.Count - 2], uv[uv.Count - 1], reach)); }
                 lines.Add(Brep.Factory.CreateLineString(uv.ToArray()));
@@ -110,6 +110,14 @@ namespace Rhino.Geometry
             var pieces = polygonizer.GetPolygons().OfType<Polygon>().Where(p => p.Area > 0 && Region.Contains(p.InteriorPoint)).ToList();
             if (pieces.Count < 2) return null;
             var b = new Brep { Tolerance = Brep.Tolerance }; foreach (var p in pieces) b.AddFace((Surface)Surface.Duplicate(), p, Reversed); return b;
+        }
+        Coordinate Uv(Point3d p) { Surface.Invert(p, out double u, out double v); return new Coordinate(u, v); }
+        /// <summary>Adds the segment a-b in (u,v) after ua, halved until the surface at each piece's (u,v) middle lies within tolerance of the 3-D middle's image.</summary>
+        void ToUv(Point3d a, Coordinate ua, Point3d b, Coordinate ub, double tolerance, List<Coordinate> uv, int depth)
+        {
+            var m = a + (b - a) / 2; var um = Uv(m);
+            if (depth < 12 && PointAt((ua.X + ub.X) / 2, (ua.Y + ub.Y) / 2).DistanceTo(PointAt(um.X, um.Y)) > tolerance) { ToUv(a, ua, m, um, tolerance, uv, depth + 1); ToUv(m, um, b, ub, tolerance, uv, depth + 1); }
+            else uv.Add(ub);
         }
         static Coordinate Along(Coordinate from, Coordinate to, double reach) { double dx = to.X - from.X, dy = to.Y - from.Y, l = Math.Sqrt(dx * dx + dy * dy); return l == 0 ? to.Copy() : new Coordinate(to.X + dx / l * reach, to.Y + dy / l * reach); }
     }
@@ -131,14 +139,18 @@ namespace Rhino.Geometry
         /// <summary>The curve's points carried to their nearest points on the face; null when one falls off it.</summary>
         public static Curve[] PullToBrepFace(Curve curve, BrepFace face, double tolerance)
         {
-            var points = new List<Point3d>();
-            foreach (var t in curve.Samples())
+            bool off = false;
+            Point3d Pull(double t) { face.Surface.ClosestPoint(curve.PointAt(t), out double u, out double v); off |= face.IsPointOnFace(u, v, tolerance) == PointFaceRelation.Exterior; return face.PointAt(u, v); }
+            // Each span is halved until the pulled point at its middle lies within tolerance of the chord.
+            void Span(double t0, Point3d a, double t1, Point3d b, List<Point3d> to, int depth)
             {
-                face.Surface.ClosestPoint(curve.PointAt(t), out double u, out double v);
-                if (face.IsPointOnFace(u, v, tolerance) == PointFaceRelation.Exterior) return null;
-                points.Add(face.PointAt(u, v));
+                double tm = (t0 + t1) / 2; var m = Pull(tm);
+                if (depth < 12 && m.DistanceTo(a + (b - a) / 2) > tolerance) { Span(t0, a, tm, m, to, depth + 1); Span(tm, m, t1, b, to, depth + 1); }
+                else to.Add(b);
             }
-            return new Curve[] { NurbsCurve.FromPolyline(points) };
+            var ts = curve.Samples().ToList(); var points = new List<Point3d> { Pull(ts[0]) };
+            for (int i = 1; i < ts.Count; i++) Span(ts[i - 1], points[points.Count - 1], ts[i], Pull(ts[i]), points, 0);
+            return off ? null : new Curve[] { NurbsCurve.FromPolyline(points) };
         }
     }
 
