@@ -1,4 +1,4 @@
-// Stand-in for the CAD host program (see ../shared/STANDIN.md): loads TopNotch.rhp into the stand-in API, runs typed
+// Stand-in for the CAD host program: loads TopNotch.rhp into the stand-in API, runs typed
 // commands from standard input, and offers SrfPt, Box, Line and List so that a user can make and read input.
 using System;
 using System.IO;

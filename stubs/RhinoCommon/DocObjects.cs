@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API (see ../shared/STANDIN.md): document objects, attributes, layers and tables.
+// Stand-in for the CAD host's API: document objects, attributes, layers and tables.
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API (see ../shared/STANDIN.md): prompts that read the typed command line.
+// Stand-in for the CAD host's API: prompts that read the typed command line.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

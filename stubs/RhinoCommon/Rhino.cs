@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API (see ../shared/STANDIN.md): the application, the document and settings.
+// Stand-in for the CAD host's API: the application, the document and settings.
 using System;
 using System.Collections.Generic;
 using Rhino.DocObjects.Tables;

@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API (see ../shared/STANDIN.md): plug-ins, commands and the host's command line.
+// Stand-in for the CAD host's API: plug-ins, commands and the host's command line.
 using System;
 using System.Collections.Generic;
 using System.IO;

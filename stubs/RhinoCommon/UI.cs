@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API (see ../shared/STANDIN.md): toolbar files and display conduits.
+// Stand-in for the CAD host's API: toolbar files and display conduits.
 using System;
 using System.Collections.Generic;
 using System.Drawing;

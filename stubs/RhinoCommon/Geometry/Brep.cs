@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API (see ../shared/STANDIN.md): breps. A brep is a list of faces, each a surface
+// Stand-in for the CAD host's API: breps. A brep is a list of faces, each a surface
 // and a region of its (u,v) domain held as one NetTopologySuite polygon; loops, trims and edges follow the rings.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API (see ../shared/STANDIN.md): geometry objects and curves. A curve is what
+// Stand-in for the CAD host's API: geometry objects and curves. A curve is what
 // PointAt gives over its Domain; length, closest points and the rest are computed from that.
 using System;
 using System.Collections.Generic;

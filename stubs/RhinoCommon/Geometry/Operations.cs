@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API (see ../shared/STANDIN.md): making and cutting breps. Regions are cut in a face's
+// Stand-in for the CAD host's API: making and cutting breps. Regions are cut in a face's
 // (u,v) domain with NetTopologySuite; what a cutter covers is mapped into that domain point by point.
 using System;
 using System.Collections.Generic;

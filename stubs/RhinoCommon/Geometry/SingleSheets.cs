@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API (see ../shared/STANDIN.md): what single sheets are made with. Faces merge when
+// Stand-in for the CAD host's API: what single sheets are made with. Faces merge when
 // coplanar, or when two untrimmed B-splines share a whole edge; faces split along curves mapped into (u,v).
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API (see ../shared/STANDIN.md): surfaces. A surface is what PointAt gives over
+// Stand-in for the CAD host's API: surfaces. A surface is what PointAt gives over
 // its (u,v) domain; NurbsSurface is a tensor-product B-spline, PlaneSurface a rectangle of a plane.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API (see ../shared/STANDIN.md): edges, trims and loops, derived from the faces' rings,
+// Stand-in for the CAD host's API: edges, trims and loops, derived from the faces' rings,
 // and the measures of areas and volumes.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API (see ../shared/STANDIN.md): geometry values, written from their callers in src/.
+// Stand-in for the CAD host's API: geometry values, written from their callers in src/.
 using System;
 using System.Collections.Generic;
 using System.Linq;
