@@ -119,11 +119,12 @@ internal static class CurvedRegression
       using(var frame=Brep.CreateFromCornerPoints(new Point3d(x,-20,-50),new Point3d(x,120,-50),new Point3d(x,120,150),new Point3d(x,-20,150),0.001))
       {
         var sidePts=GeometryEngine.CurveFrameCentersWithinGap(side,frame,2,0.001);
-        bool onCurve=sidePts.Count==1 && spec.TryBoundaryCenter(sidePts[0],false,5,0.001,out Point3d p);
+        Point3d p=Point3d.Unset;
+        bool onCurve=sidePts.Count==1 && spec.TryBoundaryCenter(sidePts[0],false,5,0.001,out p);
         check("平滑NURBS双曲板的弯曲边线可定位",onCurve);
         if(onCurve)
         {
-          plan.Centers.Add(sidePts[0]);
+          plan.Centers.Add(p);
           GeometryEngine.BuildCut(plan,5,0.001);
           check("弯曲边线上的缺口切后仍为有效单曲面",plan.Results[0].IsValid && plan.Results[0].Faces.Count==1);
           check("平滑双曲板仅移除局部缺口",GeometryEngine.Measure(plan.Results[0])<GeometryEngine.Measure(curved)-30);
