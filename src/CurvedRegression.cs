@@ -39,8 +39,8 @@ internal static class CurvedRegression
       {
         double x=25+i*75;
         using(var frame=Brep.CreateFromCornerPoints(new Point3d(x,-20,-50),new Point3d(x,120,-50),new Point3d(x,120,100),new Point3d(x,-20,100),0.001))
-          foreach(Point3d xy in GeometryEngine.CurveFrameCentersWithinGap(guide,frame,2,0.001))
-            if(spec.TryBoundaryCenter(xy,false,5,0.001,out Point3d center)) GeometryEngine.AddUnique(plan.Centers,center,0.003);
+          foreach(Point3d framePoint in GeometryEngine.CurveFrameCentersWithinGap(guide,frame,2,0.001))
+            if(spec.TryBoundaryCenter(framePoint,false,5,0.001,out Point3d center)) GeometryEngine.AddUnique(plan.Centers,center,0.003);
       }
       check("双曲板边与竖直骨架生成三个三维孔位",plan.Centers.Count==3);
       GeometryEngine.BuildCut(plan,5,0.001);
@@ -98,16 +98,16 @@ internal static class CurvedRegression
       check("双曲板仍需点选板边而非自动上口",!spec.TryBoundaryCenter(new Point3d(25,80,5),true,5,0.001,out _));
     }
 
-    var centers=new List<Point3d>();
+    var controlPoints=new List<Point3d>();
     for(int n=0;n<4;n++)
       for(int m=0;m<4;m++)
       {
         double x=n*200.0/3,y=m*80.0/3;
         // Heights follow a quadratic in x and y, so the 4×4 grid gives a smooth doubly curved
         // degree-3 surface.
-        centers.Add(new Point3d(x,y,0.001*x*x+0.0025*x*y+0.0007*y*y));
+        controlPoints.Add(new Point3d(x,y,0.001*x*x+0.0025*x*y+0.0007*y*y));
       }
-    using(var surface=NurbsSurface.CreateFromPoints(centers,4,4,3,3))
+    using(var surface=NurbsSurface.CreateFromPoints(controlPoints,4,4,3,3))
     using(var curved=surface.ToBrep())
     using(var side=surface.IsoCurve(0,surface.Domain(1).T1))
     using(var spec=PanelSpec.Create(Guid.Empty,curved,Vector3d.ZAxis,0.001))

@@ -72,7 +72,7 @@ namespace TopNotch {
                 var panel = joined[0];
                 if (panel.IsSolid || panel.Faces.Count < 1)
                     throw new InvalidOperationException("只支持开放曲面板或开放碎面组合。");
-                var rows = new List<int>();
+                var edgeIndexes = new List<int>();
                 foreach (var selectedEdge in selectedEdges) {
                     var picked = selectedEdge.Curve();
                     // Picked edges belong to the original pieces, so each is matched to a naked
@@ -81,10 +81,10 @@ namespace TopNotch {
                     if (selectedEdge.Edge() == null || outer == null)
                         throw new InvalidOperationException("选择中包含非外边；请避开碎片内部拼缝。");
                     // Picking the same side twice adds its index only once.
-                    if (!rows.Contains(outer.EdgeIndex))
-                        rows.Add(outer.EdgeIndex);
+                    if (!edgeIndexes.Contains(outer.EdgeIndex))
+                        edgeIndexes.Add(outer.EdgeIndex);
                 }
-                inset = CreateInset(panel, rows, insetDistance, tolerance);
+                inset = CreateInset(panel, edgeIndexes, insetDistance, tolerance);
                 if (inset == null || !inset.IsValid || inset.IsSolid || inset.Faces.Count < 1)
                     throw new InvalidOperationException("内缩结果无效；原对象未改动。");
                 // The new object takes the attributes of the object owning the first picked edge.
@@ -116,7 +116,7 @@ namespace TopNotch {
             } finally {
                 // The finally block disposes only working copies and results, never document
                 // objects.
-                foreach (var row in selectedEdges) row?.Dispose();
+                foreach (var edge in selectedEdges) edge?.Dispose();
                 foreach (var part in breps) part.Dispose();
                 if (joined != null) foreach (var part in joined) part.Dispose();
                 inset?.Dispose();
@@ -142,7 +142,7 @@ namespace TopNotch {
                         selectedEdges[connected.EdgeIndex] = connected;
                 }
                 var sideEdges = selectedEdges.Values.ToList();
-                for (int iterationIndex = 0; iterationIndex < source.Faces.Count; iterationIndex++) {
+                for (int faceIndex = 0; faceIndex < source.Faces.Count; faceIndex++) {
                     var cutters = new List<Curve>();
                     try {
                         foreach (var outer in sideEdges) {
@@ -150,10 +150,10 @@ namespace TopNotch {
                             // A naked edge has one adjacent face. Only edges lying on the face
                             // being processed become its cutters, so each side edge cuts exactly
                             // one face.
-                            if (faces.Length == 1 && faces[0] == iterationIndex)
-                                cutters.Add(BuildEdgeCutter(outer, source.Faces[iterationIndex], distance, tolerance));
+                            if (faces.Length == 1 && faces[0] == faceIndex)
+                                cutters.Add(BuildEdgeCutter(outer, source.Faces[faceIndex], distance, tolerance));
                         }
-                        output.Add(TrimFace(source.Faces[iterationIndex], cutters, tolerance));
+                        output.Add(TrimFace(source.Faces[faceIndex], cutters, tolerance));
                     } finally {
                         DisposeCurves(cutters);
                     }

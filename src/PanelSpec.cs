@@ -70,7 +70,7 @@ namespace TopNotch
           throw new ArgumentException("当前版本支持平面板材，不支持弯曲板材。");
         }
         using var face = source.Faces[index].DuplicateFace(false);
-        using var properties = Rhino.Geometry.AreaMassProperties.Compute(face);
+        using var properties = AreaMassProperties.Compute(face);
         if (properties != null && properties.Area > best)
         {
           bestFace = index;
@@ -97,10 +97,10 @@ namespace TopNotch
 
       var reference = source.Faces[bestFace].DuplicateFace(false);
       var outerLoop = reference.Faces[0].OuterLoop.To3dCurve();
-      var segments2 = outerLoop.DuplicateSegments();
-      var boundary = segments2 == null || segments2.Length == 0
+      var segments = outerLoop.DuplicateSegments();
+      var boundary = segments == null || segments.Length == 0
         ? new[] { outerLoop.DuplicateCurve() }
-        : segments2;
+        : segments;
       outerLoop.Dispose();
       // Projecting up onto the panel plane gives an in-plane direction, which is used to tell
       // which side of an edge lies inward.

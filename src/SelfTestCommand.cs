@@ -69,10 +69,10 @@ namespace TopNotch
             GeometryEngine.AddUnique(autoCenters, center, GeometryEngine.Tolerance * 3);
           foreach (var framePoint in GeometryEngine.CurveFrameCenters(guide, frame, GeometryEngine.Tolerance))
           {
-            if (sidePanel.TryBoundaryCenter(framePoint, false, 5, GeometryEngine.Tolerance, out var hingeCenter))
-              GeometryEngine.AddUnique(sideCut.Centers, hingeCenter, GeometryEngine.Tolerance * 3);
-            if (topPanel.TryBoundaryCenter(framePoint, false, 5, GeometryEngine.Tolerance, out hingeCenter))
-              GeometryEngine.AddUnique(topCut.Centers, hingeCenter, GeometryEngine.Tolerance * 3);
+            if (sidePanel.TryBoundaryCenter(framePoint, false, 5, GeometryEngine.Tolerance, out var boundaryCenter))
+              GeometryEngine.AddUnique(sideCut.Centers, boundaryCenter, GeometryEngine.Tolerance * 3);
+            if (topPanel.TryBoundaryCenter(framePoint, false, 5, GeometryEngine.Tolerance, out boundaryCenter))
+              GeometryEngine.AddUnique(topCut.Centers, boundaryCenter, GeometryEngine.Tolerance * 3);
           }
         }
         Check("侧板自动交接生成 6 个孔位", autoCenters.Count == 6);
@@ -102,14 +102,14 @@ namespace TopNotch
         using (var gapFrame = SampleGeometry.Frame(25, GeometryEngine.Tolerance, 2))
         using (var gapCut = new CutPlan { Panel = sidePanel })
         {
-          var gapcenters = GeometryEngine.CurveFrameCentersWithinGap(guide, gapFrame, 2, GeometryEngine.Tolerance);
+          var gapCenters = GeometryEngine.CurveFrameCentersWithinGap(guide, gapFrame, 2, GeometryEngine.Tolerance);
           Check("允许2mm间隙时接受2mm骨架且孔心仍在板边",
-                gapcenters.Count == 1 && gapcenters[0].DistanceTo(new Point3d(25, 0, 100)) < 0.003);
+                gapCenters.Count == 1 && gapCenters[0].DistanceTo(new Point3d(25, 0, 100)) < 0.003);
           Check("允许间隙设为0时拒绝分离骨架",
                 GeometryEngine.CurveFrameCentersWithinGap(guide, gapFrame, 0, GeometryEngine.Tolerance).Count == 0);
-          foreach (var gapcenter in gapcenters)
-            gapCut.Centers.Add(gapcenter);
-          if (gapcenters.Count > 0)
+          foreach (var gapCenter in gapCenters)
+            gapCut.Centers.Add(gapCenter);
+          if (gapCenters.Count > 0)
           {
             GeometryEngine.BuildCut(gapCut, 5, GeometryEngine.Tolerance);
             // A single centre removes one half-disc, 25π/2 ≈ 39.27 from 8000.
@@ -128,9 +128,9 @@ namespace TopNotch
           // The frame is lowered 2 mm, yet the centre must still be placed on the top edge at z =
           // 100.
           gapFrame.Transform(Transform.Translation(0, 0, -2));
-          var gapcenters = GeometryEngine.CurveFrameCentersWithinGap(guide, gapFrame, 2, GeometryEngine.Tolerance);
+          var gapCenters = GeometryEngine.CurveFrameCentersWithinGap(guide, gapFrame, 2, GeometryEngine.Tolerance);
           Check("骨架低于上沿2mm仍定位在板边",
-                gapcenters.Count == 1 && gapcenters[0].DistanceTo(new Point3d(25, 0, 100)) < 0.003);
+                gapCenters.Count == 1 && gapCenters[0].DistanceTo(new Point3d(25, 0, 100)) < 0.003);
         }
         // A box from y = 2 to 120 has walls on both faces of the frame, and the two must merge
         // into one centre.

@@ -28,7 +28,7 @@ namespace TopNotch
       double radius=opt.ModelRadius(doc), tol=doc.ModelAbsoluteTolerance;
       // The gap limit is stored in millimetres and scaled to model units here, so the frame search
       // is independent of the document unit system.
-      double mx=opt.MaximumGapMm*RhinoMath.UnitScale(UnitSystem.Millimeters,doc.ModelUnitSystem);
+      double maximumGap=opt.MaximumGapMm*RhinoMath.UnitScale(UnitSystem.Millimeters,doc.ModelUnitSystem);
       RhinoApp.WriteLine("碎面开孔：先选同一块板的全部碎面，再选骨架；默认保形重建单面后开孔，也可保留碎面。");
       targets=SelectBreps(doc,"框选组成同一板材的全部小曲面（不选骨架或另一块板），回车",null,true,false);
       if(targets==null) return Result.Cancel;
@@ -75,7 +75,7 @@ namespace TopNotch
         {
           foreach(var c in joined)
           foreach(var frame in frames.Values)
-          foreach(var q in GeometryEngine.CurveFrameCentersWithinGap(c,frame,mx,tol))
+          foreach(var q in GeometryEngine.CurveFrameCentersWithinGap(c,frame,maximumGap,tol))
             if(group.Plan.Panel.TryBoundaryCenter(q,false,radius,tol,out Point3d center))
               GeometryEngine.AddUnique(group.Plan.Centers,center,tol*3);
         }
@@ -170,9 +170,8 @@ namespace TopNotch
       {
         if(options.Backup)
         {
-          var layerIndex=doc.Layers;
           var backupLayer=new Layer{Name="上口开孔_备份_"+DateTime.Now.ToString("HHmmss")+"_"+Guid.NewGuid().ToString("N").Substring(0,4),Color=Color.Gray,IsVisible=false};
-          layer=layerIndex.Add(backupLayer);
+          layer=doc.Layers.Add(backupLayer);
           if(layer<0) throw new InvalidOperationException("备份图层创建失败。");
         }
         foreach(var change in changes)
@@ -235,22 +234,22 @@ namespace TopNotch
         pieces=SelectBreps(doc,"选择同一块板的全部开放多重曲面或碎面，回车；不要同时选不同板",null,true,false);
         if(pieces==null) return Result.Cancel;
         var options=Options.Load();
-        var arr=pieces.Values.ToArray();
-        if(arr.Length==1 && arr[0].Faces.Count==1)
+        var sources=pieces.Values.ToArray();
+        if(sources.Length==1 && sources[0].Faces.Count==1)
         { RhinoApp.WriteLine("所选对象已经是单张曲面。"); return Result.Nothing; }
         // 只有合并不出净的流形体时，才退回到约 0.1 毫米的严格采样拟合。
         Brep joined=null;
-        var bs=Brep.JoinBreps(arr,doc.ModelAbsoluteTolerance);
-        if(bs!=null)
+        var joinedBreps=Brep.JoinBreps(sources,doc.ModelAbsoluteTolerance);
+        if(joinedBreps!=null)
         {
           // Every joined brep is collected in extra so it is disposed in finally, whether or not
           // it becomes the surface that is used.
-          extra.AddRange(bs);
-          if(bs.Length==1) joined=bs[0];
+          extra.AddRange(joinedBreps);
+          if(joinedBreps.Length==1) joined=joinedBreps[0];
         }
         // With a single selected object that did not join into one result, the original is still
         // tried for the shape-keeping rebuild.
-        if(joined==null && arr.Length==1) joined=arr[0];
+        if(joined==null && sources.Length==1) joined=sources[0];
         Brep single=null; double error=0; string method="保形合并";
         // Rebuild is attempted only on an open, manifold join; a solid or non-manifold result goes
         // straight to the fitting fallback.
@@ -264,7 +263,7 @@ namespace TopNotch
           // Fitting tolerance is 0.1 mm converted to model units, e.g. 0.0001 in a metre model or
           // 0.1 in a millimetre model.
           double fitTol=0.1*RhinoMath.UnitScale(UnitSystem.Millimeters,doc.ModelUnitSystem);
-          single=SingleSheet.Fit(arr,fitTol,out error);
+          single=SingleSheet.Fit(sources,fitTol,out error);
           method="拟合";
         }
         extra.Add(single);
@@ -420,7 +419,7 @@ namespace TopNotch
       IDictionary<Guid,List<Curve>> guides,bool automatic,Options options,double radius)
     {
       double tol=doc.ModelAbsoluteTolerance;
-      double mx=options.MaximumGapMm*RhinoMath.UnitScale(UnitSystem.Millimeters,doc.ModelUnitSystem);
+      double maximumGap=options.MaximumGapMm*RhinoMath.UnitScale(UnitSystem.Millimeters,doc.ModelUnitSystem);
       var specs=new List<PanelSpec>(); var plans=new List<CutPlan>(); int skipped=0;
       try
       {
@@ -447,7 +446,7 @@ namespace TopNotch
                 continue;
               }
               foreach(var edge in guides[target.Key])
-              foreach(var p in GeometryEngine.CurveFrameCentersWithinGap(edge,frame,mx,tol))
+              foreach(var p in GeometryEngine.CurveFrameCentersWithinGap(edge,frame,maximumGap,tol))
                 if(spec.TryBoundaryCenter(p,false,radius,tol,out Point3d center))
                   GeometryEngine.AddUnique(plan.Centers,center,tol*3);
             }
