@@ -53,8 +53,8 @@ public sealed class DemoCommand : Command
     // Scaling about the world origin happens first, then the translation to the picked point, so
     // the origin pick stays unscaled.
     Transform xform=Transform.Translation((Vector3d)origin)*Transform.Scale(Point3d.Origin,mmFactor);
-    using(Brep side=SampleGeometry.Side(0.001))
-    using(Brep top=SampleGeometry.Top(0.001))
+    using(Brep side=SampleGeometry.Side(GeometryEngine.Tolerance))
+    using(Brep top=SampleGeometry.Top(GeometryEngine.Tolerance))
     using(Curve guide=SampleGeometry.Guide())
     {
       side.Transform(xform); top.Transform(xform); guide.Transform(xform);
@@ -64,7 +64,7 @@ public sealed class DemoCommand : Command
     }
     // Frames at x 25, 55 … 175 give the six notches per panel promised in the closing message.
     for(int i=0;i<6;i++)
-    using(Brep frame=SampleGeometry.Frame(25+i*30,0.001,0))
+    using(Brep frame=SampleGeometry.Frame(25+i*30,GeometryEngine.Tolerance,0))
     {
       frame.Transform(xform);
       doc.Objects.AddBrep(frame,new ObjectAttributes{LayerIndex=frameLayer,Name="示例骨架_"+(i+1)});

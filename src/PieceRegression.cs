@@ -14,7 +14,7 @@ namespace TopNotch {
     /// non-planar seam; at (100,80) z is 20.
     /// </summary>
     private static Point3d P(double x, double y) { return new Point3d(x, y, .0025 * x * y); }
-    private static Brep Patch(double x0, double x1, double y0, double y1) { return Brep.CreateFromCornerPoints(P(x0, y0), P(x1, y0), P(x1, y1), P(x0, y1), .001); }
+    private static Brep Patch(double x0, double x1, double y0, double y1) { return Brep.CreateFromCornerPoints(P(x0, y0), P(x1, y0), P(x1, y1), P(x0, y1), GeometryEngine.Tolerance); }
     /// <summary>
     /// Groups are disposed before the source breps they were built from.
     /// </summary>
@@ -31,16 +31,16 @@ namespace TopNotch {
       // A copy of piece a lifted 1 mm must stay its own group: the grouping tolerance is .001, so
       // a 1 mm gap is far outside it.
       Brep other = Patch(0, 100, 0, 80); other.Transform(Transform.Translation(0, 0, 1)); pieces.Add(nearby, other);
-      List<SheetGroup> groups = PieceEngine.Group(pieces, Vector3d.ZAxis, .001);
+      List<SheetGroup> groups = PieceEngine.Group(pieces, Vector3d.ZAxis, GeometryEngine.Tolerance);
       try {
         check("独立相邻碎面组成连续板组，1mm外的另一板不误合并", groups.Count == 2 && groups.Any(g => g.Sources.Count == 3));
         SheetGroup g0 = groups.First(g => g.Sources.ContainsKey(a));
         PanelSpec panel = g0.Plan.Panel;
         check("已Join的开放多面板可识别", panel.IsCurved && panel.Original.Faces.Count == 3 && !panel.IsSolid);
-        check("内部拼缝不当成开孔边", !panel.TryBoundaryCenter(P(100, 40), false, 5, .001, out Point3d _));
+        check("内部拼缝不当成开孔边", !panel.TryBoundaryCenter(P(100, 40), false, 5, GeometryEngine.Tolerance, out Point3d _));
         using (Curve innerSeam = new LineCurve(P(100, 0), P(100, 80)))
-          check("选择内部拼缝时整段拒绝", !PieceEngine.IsOuterGuide(panel, innerSeam, 5, .001));
-        check("外沿与拼缝交点可作为一个孔心", panel.TryBoundaryCenter(P(100, 80), false, 5, .001, out _));
+          check("选择内部拼缝时整段拒绝", !PieceEngine.IsOuterGuide(panel, innerSeam, 5, GeometryEngine.Tolerance));
+        check("外沿与拼缝交点可作为一个孔心", panel.TryBoundaryCenter(P(100, 80), false, 5, GeometryEngine.Tolerance, out _));
         Plane local = panel.HolePlane(P(25, 80)), far = panel.HolePlane(P(275, 80));
         check("多面板远端孔位用对应面法线", Math.Abs(local.Normal * far.Normal) < .95);
         using (Curve sideLeft = new LineCurve(P(0, 80), P(100, 80)))
@@ -48,10 +48,10 @@ namespace TopNotch {
         using (Brep narrowGap = new Box(Plane.WorldXY, new Interval(99, 101), new Interval(2, 78), new Interval(-50, 150)).ToBrep()) {
           // A one-edge hole on a joined edge is defined by the whole outer
           // guide, not by the short edge on one end of a rectangle.
-          Curve[] outerEdges = Curve.JoinCurves(new[] { sideLeft, sideRight }, .001);
+          Curve[] outerEdges = Curve.JoinCurves(new[] { sideLeft, sideRight }, GeometryEngine.Tolerance);
           try {
             List<Point3d> bridgedHoles = GeometryEngine.CurveFrameCentersWithinGap(
-              outerEdges[0], narrowGap, 2, .001);
+              outerEdges[0], narrowGap, 2, GeometryEngine.Tolerance);
             check("跨缝边段接成定位线，2mm间隙实体骨架只定位一个孔",
               outerEdges.Length == 1 && bridgedHoles.Count == 1 &&
               bridgedHoles[0].DistanceTo(P(100, 80)) < .01);
@@ -62,7 +62,7 @@ namespace TopNotch {
         // untouched.
         g0.Plan.Centers.Add(P(100, 80));
         double before = pieces.Values.Sum(x => GeometryEngine.Measure(x));
-        PieceEngine.Build(g0, 5, .001);
+        PieceEngine.Build(g0, 5, GeometryEngine.Tolerance);
         check("一个孔跨拼缝时自动切两侧板片", g0.Changes.Count == 2 && g0.Changes.All(x => x.Id == a || x.Id == b));
         check("未受影响的第三片保持原对象", !g0.Changes.Any(x => x.Id == c));
         check("附近未连通板不会跨组误切", !g0.Changes.Any(x => x.Id == nearby));
@@ -149,10 +149,10 @@ namespace TopNotch {
         Guid g = Guid.NewGuid(); pieces.Add(g, Patch(x0[ix], x0[ix + 1], y0[iy], y0[iy + 1]));
         if (ix == 1 && iy == 1) tiny = g;
       }
-      groups = PieceEngine.Group(pieces, Vector3d.ZAxis, .001);
+      groups = PieceEngine.Group(pieces, Vector3d.ZAxis, GeometryEngine.Tolerance);
       try {
         SheetGroup g = groups[0]; g.Plan.Centers.Add(P(100, 80));
-        PieceEngine.Build(g, 5, .001);
+        PieceEngine.Build(g, 5, GeometryEngine.Tolerance);
         // A piece fully inside the hole may end with no results at all instead of failing the
         // build.
         check("孔内的微小碎面允许完全移除", g.Changes.Any(x => x.Id == tiny && x.Results.Count == 0));
@@ -164,10 +164,10 @@ namespace TopNotch {
       // A 3 mm strip along the top edge is split in two by the hole at (100,80), giving two
       // results from one piece.
       pieces.Add(upper, Patch(0, 200, 77, 80)); pieces.Add(Guid.NewGuid(), Patch(0, 200, 0, 77));
-      groups = PieceEngine.Group(pieces, Vector3d.ZAxis, .001);
+      groups = PieceEngine.Group(pieces, Vector3d.ZAxis, GeometryEngine.Tolerance);
       try {
         SheetGroup g = groups[0]; g.Plan.Centers.Add(P(100, 80));
-        PieceEngine.Build(g, 5, .001);
+        PieceEngine.Build(g, 5, GeometryEngine.Tolerance);
         check("单片被孔分成两段时保留两段，整体板面仍连续", g.Changes.First(x => x.Id == upper).Results.Count == 2 && g.Plan.Results.Count == 1);
         using (RhinoDoc lockedDoc = RhinoDoc.CreateHeadless(null)) {
           foreach (KeyValuePair<Guid, Brep> source in pieces)
