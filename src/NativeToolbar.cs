@@ -54,13 +54,13 @@ namespace TopNotch
                     if(ui==null)continue;
                     BindingFlags s=BindingFlags.Static|BindingFlags.Public|BindingFlags.NonPublic;
                     BindingFlags i=BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic;
-                    Type collectionsEditor=ui.GetType("Rhino.UI.Internal.TabPanels.TabPanelCollections");
+                    Type collections=ui.GetType("Rhino.UI.Internal.TabPanels.TabPanelCollections");
                     Type panel=ui.GetType("Rhino.UI.Internal.TabPanels.TabPanelCollection");
                     // If the internal types are missing, this file is skipped instead of throwing.
-                    if(collectionsEditor==null||panel==null)continue;
+                    if(collections==null||panel==null)continue;
                     // TabPanelCollection没有对外公开的Hide方法，只读取已加载面板并在存活时用Rhino.UI的
                     // 官方隐藏路径操作。这里不创建新面板，也不保存用户的Rhino工作空间或注册表设置。
-                    object all=collectionsEditor.GetProperty("Collections",s).GetValue(null,null);
+                    object all=collections.GetProperty("Collections",s).GetValue(null,null);
                     System.Collections.IEnumerable values=(System.Collections.IEnumerable)all.GetType().GetProperty("Values").GetValue(all,null);
                     foreach(object candidate in values)
                     {
@@ -110,10 +110,10 @@ namespace TopNotch
             if(collection==null)
             {
                 // 重启插件后缓存已经为空，用反射读取Rhino.UI的已加载集合，不用名称猜。
-                Type collectionsEditor=ui.GetType("Rhino.UI.Internal.TabPanels.TabPanelCollections");
-                if(collectionsEditor!=null)
+                Type collections=ui.GetType("Rhino.UI.Internal.TabPanels.TabPanelCollections");
+                if(collections!=null)
                 {
-                    PropertyInfo prop=collectionsEditor.GetProperty("Collections",s);
+                    PropertyInfo prop=collections.GetProperty("Collections",s);
                     object all=prop==null?null:prop.GetValue(null,null);
                     if(all!=null)
                     {

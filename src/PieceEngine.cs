@@ -132,11 +132,11 @@ namespace TopNotch
                         // The previous parts are disposed once the next list replaces them.
                         foreach(Brep b in parts)b.Dispose();parts=next;}
                         if(parts.Any(b=>!b.IsValid||b.IsSolid))throw new InvalidOperationException("碎面切割结果无效，整组板材保持原样。");
-                        double source_area=GeometryEngine.Measure(source.Value),kept=parts.Sum(b=>GeometryEngine.Measure(b));
+                        double sourceArea=GeometryEngine.Measure(source.Value),kept=parts.Sum(b=>GeometryEngine.Measure(b));
                         area+=kept;
                         // The threshold is the larger of tolerance squared and 1e-11 of the area.
                         // For example, a tolerance of 0.01 gives 1e-4 until the area passes 1e7.
-                        if(Math.Abs(source_area-kept)>Math.Max(tolerance*tolerance,source_area*1e-11))
+                        if(Math.Abs(sourceArea-kept)>Math.Max(tolerance*tolerance,sourceArea*1e-11))
                         {
                             PieceChange change=new PieceChange{Id=source.Key,Original=source.Value};
                             // PieceChange 现在拥有这些孔心件的所有权。不要留下一个仍能释放它们的
@@ -148,10 +148,10 @@ namespace TopNotch
                     }
                     finally{foreach(Brep b in parts)b.Dispose();}
                 }
-                double plan_area=group.Plan.Results.Sum(b=>GeometryEngine.Measure(b));
+                double planArea=group.Plan.Results.Sum(b=>GeometryEngine.Measure(b));
                 // Example: a tolerance of 0.01 and a radius of 5 allow 0.5, until the plan area
                 // passes 5e6 and the 1e-7 share takes over.
-                if(Math.Abs(area-plan_area)>Math.Max(tolerance*radius*10,plan_area*1e-7))
+                if(Math.Abs(area-planArea)>Math.Max(tolerance*radius*10,planArea*1e-7))
                     throw new InvalidOperationException("碎片切口与整板切口不一致，整组板材保持原样，请检查接缝或公差。");
                 if(group.Changes.Count==0)throw new InvalidOperationException("缺口未切到板片。");
             }
@@ -188,17 +188,17 @@ namespace TopNotch
                 double scale;
                 using(Brep single=SingleSheet.Rebuild(group.Plan.Panel.Original,tolerance,out scale))
                 using(PanelSpec panel=PanelSpec.Create(Guid.Empty,single,group.Plan.Panel.Up,tolerance))
-                using(CutPlan single_plan=new CutPlan{Panel=panel})
+                using(CutPlan singlePlan=new CutPlan{Panel=panel})
                 {
                     // Reusing the centers keeps the notch positions identical to the per-piece
                     // cut.
-                    single_plan.Centers.AddRange(group.Plan.Centers);
-                    GeometryEngine.BuildCut(single_plan,radius,tolerance);
-                    if(single_plan.Results.Count!=1||single_plan.Results[0].Faces.Count!=1)
+                    singlePlan.Centers.AddRange(group.Plan.Centers);
+                    GeometryEngine.BuildCut(singlePlan,radius,tolerance);
+                    if(singlePlan.Results.Count!=1||singlePlan.Results[0].Faces.Count!=1)
                         throw new InvalidOperationException("单面切口生成失败。");
-                    // A duplicate is kept because single_plan is disposed when the using block
+                    // A duplicate is kept because singlePlan is disposed when the using block
                     // ends.
-                    group.SingleCut=single_plan.Results[0].DuplicateBrep();
+                    group.SingleCut=singlePlan.Results[0].DuplicateBrep();
                 }
             }
             catch(Exception ex){group.SingleFailure=ex.Message;}
